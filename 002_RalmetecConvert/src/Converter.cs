@@ -27,6 +27,7 @@ public static partial class Converter
     public static unsafe ConvertReport Run(ConvertOptions o)
     {
         var clock = Stopwatch.StartNew();
+        Budget.Limit = o.MaxTriangles;
         // Format is taken from the original input and kept after the swap to the OBJ, so axis and
         // unit rules follow the real source format.
         var report = new ConvertReport { Input = o.Input, Format = Path.GetExtension(o.Input).TrimStart('.').ToLowerInvariant() };

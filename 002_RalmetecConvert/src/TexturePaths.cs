@@ -41,9 +41,9 @@ internal static class TexturePaths
         // Null, empty and whitespace-only input all give null rather than throwing.
         if (string.IsNullOrWhiteSpace(raw))
             return null;
-        // Both slash styles become backslashes and a trailing separator is dropped, so
-        // "dir/tex.png/" still yields "tex.png".
-        var name = Path.GetFileName(raw.Trim().Replace('/', '\\').TrimEnd('\\'));
+        // Both slash styles become forward slashes, which every platform splits on, and a
+        // trailing separator is dropped, so "dir\tex.png/" still yields "tex.png".
+        var name = Path.GetFileName(raw.Trim().Replace('\\', '/').TrimEnd('/'));
         // A name holding any character the file system forbids is treated as no name at all.
         return name.Length > 0 && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 ? name : null;
     }

@@ -600,7 +600,7 @@ static class Rhino
                 // Untextured slots skip mappings, because the UVs would not be used.
                 if (!slot.Textured || !a.HasMapping) return (null, Transform.Identity);
                 var transform = default(Transform);
-                var mapping = o.GetTextureMapping(slot.Channel, ref transform);
+                var mapping = o.GetTextureMapping(slot.Channel, out transform);
                 return mapping is null || mapping.MappingType is TextureMappingType.None or TextureMappingType.SurfaceParameters
                     ? ((TextureMapping?)null, Transform.Identity)
                     : (mapping, transform);
@@ -652,7 +652,7 @@ static class Rhino
 
             // Search order: the stored full path, then the relative path, then an embedded copy,
             // then the bare name beside the model, then a scan of nearby folders.
-            if (TexturePaths.Inside(raw, modelDir, roots) ?? (string.IsNullOrEmpty(relative) ? null : TexturePaths.Inside(relative!, modelDir, roots))
+            if ((TexturePaths.Inside(raw, modelDir, roots) ?? (string.IsNullOrEmpty(relative) ? null : TexturePaths.Inside(relative!, modelDir, roots)))
                 is { } local) return local;
 
             // Then an image embedded in the Rhino file.
