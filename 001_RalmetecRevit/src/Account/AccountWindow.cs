@@ -13,7 +13,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Threading.Tasks;
 using Autodesk.Revit.UI;
-using Ralmetec.Revit.Direct;
 
 namespace Ralmetec.Revit.Account
 {

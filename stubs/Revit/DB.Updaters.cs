@@ -1,0 +1,77 @@
+// Stands in for Revit's API (Autodesk.Revit.DB dynamic updaters): registrations and triggers are
+// kept; with no regeneration engine, nothing calls an updater by itself.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public interface IUpdater
+    {
+        void Execute(UpdaterData data);
+        UpdaterId GetUpdaterId();
+        ChangePriority GetChangePriority();
+        string GetUpdaterName();
+        string GetAdditionalInformation();
+    }
+
+    public enum ChangePriority { GridsLevelsReferencePlanes, Annotations, Views, FloorsRoofsStructuralWalls, DoorsOpeningsWindows, FreeStandingComponents, Structure, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, MEPCalculations, RoomsSpacesZones, Rebar, Connections }
+
+    public class UpdaterId : IEquatable<UpdaterId>
+    {
+        public UpdaterId(UI.AddInId addIn, Guid guid) { AddInId = addIn; Guid = guid; }
+        public UI.AddInId AddInId { get; }
+        public Guid Guid { get; }
+        public Guid GetGUID() => Guid;
+        public bool Equals(UpdaterId other) => other is object && other.Guid == Guid;
+        public override bool Equals(object obj) => Equals(obj as UpdaterId);
+        public override int GetHashCode() => Guid.GetHashCode();
+    }
+
+    /// <summary>What changed in the transaction an updater runs in.</summary>
+    public class UpdaterData
+    {
+        private readonly Document document;
+        private readonly ICollection<ElementId> added, modified, deleted;
+
+        public UpdaterData(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
+        {
+            this.document = document;
+            this.added = added;
+            this.modified = modified;
+            this.deleted = deleted;
+        }
+
+        public Document GetDocument() => document;
+        public ICollection<ElementId> GetAddedElementIds() => added;
+        public ICollection<ElementId> GetModifiedElementIds() => modified;
+        public ICollection<ElementId> GetDeletedElementIds() => deleted;
+        public bool IsChangeTriggered(ElementId id, ChangeType type) => modified.Contains(id) || added.Contains(id);
+    }
+
+    public static class UpdaterRegistry
+    {
+        private static readonly Dictionary<UpdaterId, (IUpdater Updater, List<(ElementFilter, ChangeType)> Triggers)> registered =
+            new Dictionary<UpdaterId, (IUpdater, List<(ElementFilter, ChangeType)>)>();
+
+        public static void RegisterUpdater(IUpdater updater, bool isOptional)
+        {
+            var id = updater.GetUpdaterId();
+            if (registered.ContainsKey(id)) throw new Exceptions.ArgumentException("The updater is registered already.");
+            registered[id] = (updater, new List<(ElementFilter, ChangeType)>());
+        }
+
+        public static void UnregisterUpdater(UpdaterId id) => registered.Remove(id);
+        public static bool IsUpdaterRegistered(UpdaterId id) => registered.ContainsKey(id);
+
+        public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
+        {
+            if (!registered.TryGetValue(id, out var entry)) throw new Exceptions.ArgumentException("The updater is not registered.");
+            entry.Triggers.Add((filter, change));
+        }
+
+        /// <summary>The updaters with a trigger on the element (a stand-in helper, not Revit's).</summary>
+        public static IEnumerable<IUpdater> Triggered(Element element) =>
+            registered.Values.Where(r => r.Triggers.Any(t => t.Item1.PassesFilter(element))).Select(r => r.Updater);
+    }
+}

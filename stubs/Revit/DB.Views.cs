@@ -1,0 +1,260 @@
+// Stands in for Revit's API (Autodesk.Revit.DB views): views keep their settings, orientation,
+// overrides and filters as set; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Section, DrawingSheet, Schedule, Legend }
+
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
+
+    public class View : Element
+    {
+        internal readonly HashSet<ElementId> hidden = new HashSet<ElementId>();
+        private readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly HashSet<ElementId> filters = new HashSet<ElementId>();
+        private ViewDisplayModel displayModel;
+
+        public ViewType ViewType { get; set; } = ViewType.ThreeD;
+        public bool IsTemplate { get; set; }
+        public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
+        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
+        public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ Origin { get; set; } = XYZ.Zero;
+        public bool CropBoxActive { get; set; }
+        public bool CropBoxVisible { get; set; }
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public bool CanModifyDisplayStyle() => !IsTemplate;
+        public bool IsCategoryOverridable(ElementId category) => true;
+        public bool CanCategoryBeHidden(ElementId category) => true;
+        public bool GetCategoryHidden(ElementId category) => hidden.Contains(category);
+        public void SetCategoryHidden(ElementId category, bool hide)
+        {
+            Document?.Modified("hide a category");
+            if (hide) hidden.Add(category); else hidden.Remove(category);
+        }
+        public OverrideGraphicSettings GetCategoryOverrides(ElementId category) =>
+            overrides.TryGetValue(category, out var o) ? o : new OverrideGraphicSettings();
+        public void SetCategoryOverrides(ElementId category, OverrideGraphicSettings settings)
+        {
+            Document?.Modified("override a category");
+            overrides[category] = settings;
+        }
+        public bool IsFilterApplied(ElementId filter) => filters.Contains(filter);
+        public void AddFilter(ElementId filter) { Document?.Modified("add a filter"); filters.Add(filter); }
+        public void RemoveFilter(ElementId filter) { Document?.Modified("remove a filter"); filters.Remove(filter); }
+        public ICollection<ElementId> GetFilters() => filters.ToList();
+        public void SetFilterVisibility(ElementId filter, bool visible) { }
+        public ICollection<ElementId> GetTemplateParameterIds() => parameters.Select(p => p.Id).ToList();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
+        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) { }
+        public void ApplyViewTemplateParameters(View template)
+        {
+            DisplayStyle = template.DisplayStyle;
+            displayModel = template.displayModel;
+        }
+        public View CreateViewTemplate()
+        {
+            var template = (View)MemberwiseClone();
+            template.IsTemplate = true;
+            return Document.Add(template);
+        }
+        public ViewDisplayModel GetViewDisplayModel() => displayModel ?? (displayModel = new ViewDisplayModel());
+        public void SetViewDisplayModel(ViewDisplayModel model) => displayModel = model;
+    }
+
+    public class ViewDisplayModel
+    {
+        public bool SmoothEdges { get; set; }
+        public bool EnableSilhouettes { get; set; }
+        public bool ShowHiddenLines { get; set; }
+        public int Transparency { get; set; }
+    }
+
+    public class ViewPlan : View { }
+
+    public class ViewSection : View { }
+
+    public class ViewOrientation3D
+    {
+        public ViewOrientation3D(XYZ eye, XYZ up, XYZ forward)
+        {
+            EyePosition = eye;
+            UpDirection = up;
+            ForwardDirection = forward;
+        }
+        public XYZ EyePosition { get; }
+        public XYZ UpDirection { get; }
+        public XYZ ForwardDirection { get; }
+    }
+
+    public class View3D : View
+    {
+        private ViewOrientation3D orientation = new ViewOrientation3D(new XYZ(10, -10, 10), new XYZ(-0.408, 0.408, 0.816), new XYZ(-0.577, 0.577, -0.577));
+        private RenderingSettings rendering = new RenderingSettings();
+
+        public bool IsPerspective { get; set; }
+        public bool IsLocked { get; set; }
+        public bool IsSectionBoxActive { get; set; }
+
+        public ViewOrientation3D GetOrientation() => orientation;
+
+        public void SetOrientation(ViewOrientation3D value)
+        {
+            if (IsLocked) throw new Exceptions.InvalidOperationException("The view is locked.");
+            Document?.Modified("turn a view");
+            orientation = value;
+            ViewDirection = value.ForwardDirection;
+            UpDirection = value.UpDirection;
+            Origin = value.EyePosition;
+        }
+
+        public RenderingSettings GetRenderingSettings() => rendering;
+        public void SetRenderingSettings(RenderingSettings settings) { Document?.Modified("change rendering"); rendering = settings; }
+
+        public static View3D CreatePerspective(Document document, ElementId viewFamilyType) =>
+            document.Add(new View3D { IsPerspective = true, Name = "3D View" });
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyType) =>
+            document.Add(new View3D { Name = "{3D}" });
+    }
+
+    public class RenderingSettings
+    {
+        public LightingSettings LightingSettings { get; set; } = new LightingSettings();
+        public BackgroundStyle BackgroundStyle { get; set; }
+        public int ResolutionValue { get; set; } = 150;
+    }
+
+    public enum BackgroundStyle { Sky, Color, Image }
+
+    public class LightingSettings
+    {
+        public LightingSource LightingSource { get; set; } = LightingSource.ExteriorSun;
+        public double ArtificialLightsIntensity { get; set; }
+        public double SunLightIntensity { get; set; } = 1;
+    }
+
+    public enum LightingSource { ExteriorSun, ExteriorSunAndArtificial, InteriorSun, InteriorSunAndArtificial, ExteriorArtificial, InteriorArtificial }
+
+    public class OverrideGraphicSettings
+    {
+        public int Transparency { get; private set; }
+        public bool Halftone { get; private set; }
+        public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
+        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
+        public ViewDetailLevel DetailLevel { get; private set; }
+        public OverrideGraphicSettings SetSurfaceTransparency(int t) { Transparency = t; return this; }
+        public OverrideGraphicSettings SetHalftone(bool h) { Halftone = h; return this; }
+        public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
+        public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
+        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel d) { DetailLevel = d; return this; }
+    }
+
+    public class Color
+    {
+        public static Color InvalidColorValue => new Color(0, 0, 0) { IsValid = false };
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
+        public bool IsValid { get; private set; } = true;
+    }
+
+    public class ParameterFilterElement : Element
+    {
+        public ICollection<ElementId> Categories { get; set; } = new List<ElementId>();
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
+            document.Add(new ParameterFilterElement { Name = name, Categories = categories });
+        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter filter) =>
+            Create(document, name, categories);
+        public static bool IsNameUnique(Document document, string name) =>
+            !document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name);
+    }
+
+    public class LinePatternElement : Element
+    {
+        public LinePattern Pattern { get; set; }
+        public static LinePatternElement Create(Document document, LinePattern pattern) =>
+            document.Add(new LinePatternElement { Name = pattern.Name, Pattern = pattern });
+        public static LinePatternElement GetLinePatternElementByName(Document document, string name) =>
+            document.Elements.OfType<LinePatternElement>().FirstOrDefault(p => p.Name == name);
+    }
+
+    public class LinePattern
+    {
+        public LinePattern(string name) => Name = name;
+        public string Name { get; }
+        private IList<LinePatternSegment> segments = new List<LinePatternSegment>();
+        public IList<LinePatternSegment> GetSegments() => segments;
+        public void SetSegments(IList<LinePatternSegment> s) => segments = s;
+    }
+
+    public enum LinePatternSegmentType { Dash, Space, Dot }
+
+    public class LinePatternSegment
+    {
+        public LinePatternSegment(LinePatternSegmentType type, double length) { Type = type; Length = length; }
+        public LinePatternSegmentType Type { get; }
+        public double Length { get; }
+    }
+
+    public class SketchPlane : Element
+    {
+        public Plane Plane { get; private set; }
+        public static SketchPlane Create(Document document, Plane plane) => document.Add(new SketchPlane { Plane = plane });
+    }
+
+    public class ReferencePlane : Element
+    {
+        public XYZ BubbleEnd { get; set; }
+        public XYZ FreeEnd { get; set; }
+    }
+
+    public enum ReferenceType { NONE, LINEAR }
+
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top }
+
+    public class CurveElement : Element
+    {
+        public Curve GeometryCurve { get; set; }
+        public SketchPlane SketchPlane { get; set; }
+    }
+
+    public class SymbolicCurve : CurveElement
+    {
+        public bool IsDrawnInForeground { get; set; }
+        public ReferenceType ReferenceType { get; set; }
+    }
+
+    public class FilledRegion : Element
+    {
+        private ElementId lineStyle = ElementId.InvalidElementId;
+        public IList<CurveLoop> Boundaries { get; private set; } = new List<CurveLoop>();
+        public bool IsMasking { get; private set; }
+        public static FilledRegion CreateMaskingRegion(Document document, SketchPlane sketch, IList<CurveLoop> loops) =>
+            document.Add(new FilledRegion { Boundaries = loops, IsMasking = true });
+        public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
+            document.Elements.OfType<GraphicsStyle>().Select(s => s.Id).ToList();
+        public void SetLineStyleId(ElementId id) => lineStyle = id;
+        public ElementId GetLineStyleId() => lineStyle;
+    }
+
+    public class Extrusion : Element
+    {
+        public CurveArrArray Sketch { get; set; }
+        public bool IsSolid { get; set; }
+        public double EndOffset { get; set; }
+    }
+
+    public class FreeFormElement : Element
+    {
+        public Solid Solid { get; private set; }
+        public static FreeFormElement Create(Document document, Solid solid) => document.Add(new FreeFormElement { Solid = solid });
+    }
+
+    public class ImportInstance : Element { }
+}
