@@ -7,6 +7,7 @@ using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Ralmetec.Revit.Account;
+using Ralmetec.Revit.Graphics;
 using Ralmetec.Revit.Import;
 using Ralmetec.Revit.Library;
 using Ralmetec.Revit.Materials;
@@ -94,6 +95,16 @@ public sealed class App : IExternalApplication
         try { DropImport.Start(app); }
         catch (Exception ex) { Log.Error("drag and drop setup failed", ex); }
 
+        // Live View: the updaters are registered before the switch first watches a document.
+        try
+        {
+            LiveViewSwitch.Register(app.ActiveAddInId);
+            LiveViewSwitch.Start(app);
+            LiveNavigation.Start(app);
+            LiveWait.Start(app);
+        }
+        catch (Exception ex) { Log.Error("live view setup failed", ex); }
+
         Ralmetec.Revit.Import.CacheFolders.Start();
 
         Log.Info("DalriBex Model Importer started");
@@ -103,6 +114,12 @@ public sealed class App : IExternalApplication
     public Result OnShutdown(UIControlledApplication app)
     {
         DropImport.Stop();
+        try
+        {
+            LiveNavigation.Stop();
+            LiveViewSwitch.Unregister();
+        }
+        catch (Exception ex) { Log.Error("live view shutdown failed", ex); }
         // updater is null only if OnStartup threw before creating it.
         if (updater is not null) UpdaterRegistry.UnregisterUpdater(updater.GetUpdaterId());
         return Result.Succeeded;

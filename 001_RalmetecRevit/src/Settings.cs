@@ -22,6 +22,8 @@ static class Settings
 
     public static bool SendReports { get => values.SendReports; set { values.SendReports = value; Save(); } }
 
+    public static bool LiveView { get => values.LiveView; set { values.LiveView = value; Save(); } }
+
     // Twelve random bytes once, kept thereafter.
     public static string AnonId
     {
@@ -62,9 +64,10 @@ static class Settings
     {
         public string AnonId { get; set; }
         /// <summary>
-        /// Both flags default to on when the file or a key is missing.
+        /// The flags default to on when the file or a key is missing.
         /// </summary>
         public bool CleanDrawings { get; set; } = true;
         public bool SendReports { get; set; } = true;
+        public bool LiveView { get; set; } = true;
     }
 }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.Visual;
@@ -13,6 +14,13 @@ namespace Autodesk.Revit.ApplicationServices
     {
         public event EventHandler<DocumentOpenedEventArgs> DocumentOpened;
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+        public event EventHandler<DocumentSavingEventArgs> DocumentSaving;
+        public event EventHandler<DocumentSavingAsEventArgs> DocumentSavingAs;
+        public event EventHandler<DocumentSavedEventArgs> DocumentSaved;
+        public event EventHandler<DocumentSavedAsEventArgs> DocumentSavedAs;
+        public event EventHandler<DocumentSynchronizingWithCentralEventArgs> DocumentSynchronizingWithCentral;
+        public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
+        public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public string VersionNumber { get; set; } = "2024";
         public string Language => LanguageType.English_USA.ToString();
 
@@ -72,6 +80,20 @@ namespace Autodesk.Revit.DB.Events
         public Document Document { get; }
     }
 
+    public class DocumentEventArgs : RevitAPIEventArgs
+    {
+        public DocumentEventArgs(Document document) => Document = document;
+        public Document Document { get; }
+    }
+
+    public class DocumentSavingEventArgs : DocumentEventArgs { public DocumentSavingEventArgs(Document d) : base(d) { } }
+    public class DocumentSavingAsEventArgs : DocumentEventArgs { public DocumentSavingAsEventArgs(Document d) : base(d) { } }
+    public class DocumentSavedEventArgs : DocumentEventArgs { public DocumentSavedEventArgs(Document d) : base(d) { } }
+    public class DocumentSavedAsEventArgs : DocumentEventArgs { public DocumentSavedAsEventArgs(Document d) : base(d) { } }
+    public class DocumentSynchronizingWithCentralEventArgs : DocumentEventArgs { public DocumentSynchronizingWithCentralEventArgs(Document d) : base(d) { } }
+    public class DocumentSynchronizedWithCentralEventArgs : DocumentEventArgs { public DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
+    public class DocumentClosingEventArgs : DocumentEventArgs { public DocumentClosingEventArgs(Document d) : base(d) { } }
+
     public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
 
     public class DocumentChangedEventArgs : RevitAPIEventArgs
@@ -96,6 +118,8 @@ namespace Autodesk.Revit.DB.Events
         public ICollection<ElementId> GetAddedElementIds() => added;
         public ICollection<ElementId> GetModifiedElementIds() => modified;
         public ICollection<ElementId> GetDeletedElementIds() => deleted;
+        public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
+        public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
         public IList<string> GetTransactionNames() => names;
     }
 }

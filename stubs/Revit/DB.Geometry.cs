@@ -314,6 +314,8 @@ namespace Autodesk.Revit.DB
     public class Face : GeometryObject
     {
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public XYZ Normal { get; set; } = XYZ.BasisZ;
+        public XYZ ComputeNormal(UV point) => Normal;
     }
 
     /// <summary>The geometry of an element: the objects put into it.</summary>
@@ -349,5 +351,6 @@ namespace Autodesk.Revit.DB
         public Reference(ElementId id) => ElementId = id;
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; set; }
+        public UV UVPoint { get; set; } = new UV(0, 0);
     }
 }

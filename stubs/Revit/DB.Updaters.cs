@@ -45,6 +45,8 @@ namespace Autodesk.Revit.DB
         public Document GetDocument() => document;
         public ICollection<ElementId> GetAddedElementIds() => added;
         public ICollection<ElementId> GetModifiedElementIds() => modified;
+        public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
+        public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
         public ICollection<ElementId> GetDeletedElementIds() => deleted;
         public bool IsChangeTriggered(ElementId id, ChangeType type) => modified.Contains(id) || added.Contains(id);
     }
@@ -69,6 +71,8 @@ namespace Autodesk.Revit.DB
             if (!registered.TryGetValue(id, out var entry)) throw new Exceptions.ArgumentException("The updater is not registered.");
             entry.Triggers.Add((filter, change));
         }
+
+        public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change) => AddTrigger(id, filter, change);
 
         /// <summary>The updaters with a trigger on the element (a stand-in helper, not Revit's).</summary>
         public static IEnumerable<IUpdater> Triggered(Element element) =>

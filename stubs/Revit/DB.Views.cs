@@ -124,21 +124,43 @@ namespace Autodesk.Revit.DB
 
     public class RenderingSettings
     {
-        public LightingSettings LightingSettings { get; set; } = new LightingSettings();
-        public BackgroundStyle BackgroundStyle { get; set; }
-        public int ResolutionValue { get; set; } = 150;
+        private RenderingQualitySettings quality = new RenderingQualitySettings();
+        private RenderingImageExposureSettings exposure = new RenderingImageExposureSettings();
+        public LightingSource LightingSource { get; set; } = LightingSource.ExteriorSun;
+        public RenderingQualitySettings GetRenderingQualitySettings() => quality;
+        public void SetRenderingQualitySettings(RenderingQualitySettings value) => quality = value;
+        public RenderingImageExposureSettings GetRenderingImageExposureSettings() => exposure;
+        public void SetRenderingImageExposureSettings(RenderingImageExposureSettings value) => exposure = value;
     }
 
-    public enum BackgroundStyle { Sky, Color, Image }
+    public enum RenderingQuality { Draft, Low, Medium, High, Best, Custom }
+    public enum RenderDuration { ByLevel, ByTime, UntilSatisfactory }
+    public enum LightAndMaterialAccuracyMode { Simplified, Advanced }
 
-    public class LightingSettings
+    public class RenderingQualitySettings
     {
-        public LightingSource LightingSource { get; set; } = LightingSource.ExteriorSun;
-        public double ArtificialLightsIntensity { get; set; }
-        public double SunLightIntensity { get; set; } = 1;
+        public RenderingQuality RenderingQuality { get; set; } = RenderingQuality.Draft;
+        public RenderDuration RenderDuration { get; set; }
+        public int RenderLevel { get; set; } = 1;
+        public int RenderTime { get; set; } = 1;
+        public LightAndMaterialAccuracyMode LightAndMaterialAccuracyMode { get; set; }
+    }
+
+    public class RenderingImageExposureSettings
+    {
+        public double ExposureValue { get; set; } = 14;
+        public double Highlights { get; set; }
+        public double Shadows { get; set; }
+        public double Saturation { get; set; } = 1;
+        public double WhitePoint { get; set; } = 6500;
     }
 
     public enum LightingSource { ExteriorSun, ExteriorSunAndArtificial, InteriorSun, InteriorSunAndArtificial, ExteriorArtificial, InteriorArtificial }
+
+    public class Viewport : Element
+    {
+        public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
+    }
 
     public class OverrideGraphicSettings
     {
@@ -256,5 +278,25 @@ namespace Autodesk.Revit.DB
         public static FreeFormElement Create(Document document, Solid solid) => document.Add(new FreeFormElement { Solid = solid });
     }
 
-    public class ImportInstance : Element { }
+    public class ImportInstance : Element
+    {
+        public FamilyElementVisibility Visibility { get; private set; }
+        public void SetVisibility(FamilyElementVisibility visibility) => Visibility = visibility;
+    }
+
+    public enum FamilyElementVisibilityType { Model, ViewSpecific }
+
+    public class FamilyElementVisibility
+    {
+        public FamilyElementVisibility(FamilyElementVisibilityType type) => Type = type;
+        public FamilyElementVisibilityType Type { get; }
+        public bool IsShownInTopBottom { get; set; } = true;
+        public bool IsShownInFrontBack { get; set; } = true;
+        public bool IsShownInLeftRight { get; set; } = true;
+        public bool IsShownInCoarse { get; set; } = true;
+        public bool IsShownInMedium { get; set; } = true;
+        public bool IsShownInFine { get; set; } = true;
+    }
+
+    public class DirectShape : Element { }
 }

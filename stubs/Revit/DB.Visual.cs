@@ -45,6 +45,7 @@ namespace Autodesk.Revit.DB.Visual
     {
         public AssetPropertyDistance(string name, double value = 0) : base(name) => Value = value;
         public double Value { get; set; }
+        public bool IsValidValue(double value) => value > 0 && !double.IsInfinity(value);
         internal override AssetProperty Copy() => Copied(new AssetPropertyDistance(Name, Value));
     }
 

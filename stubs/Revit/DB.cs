@@ -80,7 +80,10 @@ namespace Autodesk.Revit.DB
         }
 
         public GeometryElement get_Geometry(Options options) => Geometry;
-        public virtual BoundingBoxXYZ get_BoundingBox(View view) => Geometry.GetBoundingBox();
+        public GeometryObject GetGeometryObjectFromReference(Reference reference) => Geometry.FirstOrDefault();
+        /// <summary>The element's extent, as set by whoever made it; null when it has none.</summary>
+        public BoundingBoxXYZ BoundingBox { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
 
         public Entity GetEntity(Schema schema) => entities.TryGetValue(schema.GUID, out var e) ? e : new Entity();
         public void SetEntity(Entity entity)
@@ -203,7 +206,8 @@ namespace Autodesk.Revit.DB
         public BindingMap ParameterBindings { get; } = new BindingMap();
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
         public SiteLocation SiteLocation => ActiveProjectLocation.GetSiteLocation();
-        public Settings Settings { get; } = new Settings();
+        public Settings Settings => settings ?? (settings = new Settings(this));
+        private Settings settings;
 
         /// <summary>Refuses a change made outside a transaction, as Revit does.</summary>
         internal void Modified(string what)
@@ -255,34 +259,33 @@ namespace Autodesk.Revit.DB
         public bool LoadFamily(string path, IFamilyLoadOptions options, out Family family)
         {
             Modified("load a family");
+            return Load(path, options, out family);
+        }
+
+        /// <summary>Loads a family file: a family of that name is replaced, else one is made with a type.</summary>
+        private bool Load(string path, IFamilyLoadOptions options, out Family family)
+        {
             family = null;
             if (!File.Exists(path)) return false;
             string name = Path.GetFileNameWithoutExtension(path);
             var existing = elements.Values.OfType<Family>().FirstOrDefault(f => f.Name == name);
             if (existing != null)
             {
-                bool overwrite = true;
-                if (options != null && !options.OnFamilyFound(true, out overwrite)) return false;
+                if (options != null && !options.OnFamilyFound(true, out _)) return false;
                 family = existing;
                 return true;
             }
             family = Add(new Family { Name = name, FamilyCategory = Category.GetCategory(this, BuiltInCategory.OST_Entourage) });
-            var symbol = Add(new FamilySymbol { Name = name, Family = family, FamilyName = name });
-            family.symbols.Add(symbol.Id);
+            Add(new FamilySymbol { Name = name, Family = family, FamilyName = name });
             return true;
         }
 
-        public bool LoadFamily(string path, out Family family) => LoadFamily(path, null, out family);
-
-        public Family LoadFamily(Document familyDocument, IFamilyLoadOptions options)
+        /// <summary>Loads this family document into a project, which needs no transaction open there.</summary>
+        public Family LoadFamily(Document project, IFamilyLoadOptions options)
         {
-            string path = familyDocument.PathName;
-            if (string.IsNullOrEmpty(path)) throw new Exceptions.ArgumentException("The family document has not been saved.");
-            return LoadFamily(path, options, out var family) ? family : null;
+            if (string.IsNullOrEmpty(PathName)) throw new Exceptions.ArgumentException("The family document has not been saved.");
+            return project.Load(PathName, options, out var family) ? family : null;
         }
-
-        public Family LoadFamily(Document project) => LoadFamily(project, null);
-        public Family LoadFamily(Document project, IFamilyLoadOptions options, bool _) => LoadFamily(project, options);
 
         public Document EditFamily(Family family)
         {
@@ -335,7 +338,23 @@ namespace Autodesk.Revit.DB
     public class PhaseArray : List<Element> { }
     public class Units { }
     public enum ElementTypeGroup { }
-    public class Settings { }
+    public class Settings
+    {
+        internal Settings(Document document) => Categories = new Categories(document);
+        public Categories Categories { get; }
+    }
+
+    /// <summary>The categories a document knows, looked up by their built-in id.</summary>
+    public class Categories : IEnumerable<Category>
+    {
+        private readonly Document document;
+        internal Categories(Document document) => this.document = document;
+        public Category get_Item(BuiltInCategory category) => Category.GetCategory(document, category);
+        public IEnumerator<Category> GetEnumerator() =>
+            Enum.GetValues(typeof(BuiltInCategory)).Cast<BuiltInCategory>().Where(c => c != BuiltInCategory.INVALID)
+                .Select(c => Category.GetCategory(document, c)).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
     public class SaveOptions { }
 
     public class SaveAsOptions
@@ -372,7 +391,7 @@ namespace Autodesk.Revit.DB
         public bool ReInsert(Definition definition, Binding binding) { bindings[definition.Name] = binding; return true; }
         public bool ReInsert(Definition definition, Binding binding, ForgeTypeId group) => ReInsert(definition, binding);
         public bool Contains(Definition definition) => bindings.ContainsKey(definition.Name);
-        public Binding get_Item(Definition definition) => bindings.TryGetValue(definition.Name, out var b) ? b : null;
+        public Binding this[Definition definition] => bindings.TryGetValue(definition.Name, out var b) ? b : null;
         public int Size => bindings.Count;
         public IEnumerator GetEnumerator() => bindings.Values.GetEnumerator();
         public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(bindings);
@@ -651,6 +670,13 @@ namespace Autodesk.Revit.DB
         private readonly ICollection<BuiltInCategory> categories;
         public ElementMulticategoryFilter(ICollection<BuiltInCategory> categories) => this.categories = categories;
         public override bool PassesFilter(Element element) => element.Category != null && categories.Contains(element.Category.BuiltInCategory);
+    }
+
+    public class ElementMulticlassFilter : ElementFilter
+    {
+        private readonly IList<Type> types;
+        public ElementMulticlassFilter(IList<Type> types) => this.types = types;
+        public override bool PassesFilter(Element element) => types.Any(t => t.IsInstanceOfType(element));
     }
 
     public class LogicalOrFilter : ElementFilter

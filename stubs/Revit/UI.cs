@@ -92,7 +92,9 @@ namespace Autodesk.Revit.UI
 
     public class UIDocument
     {
-        private readonly List<UIView> views = new List<UIView>();
+        // The views open in windows belong to the document, whichever UIDocument asks.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Document, List<UIView>> open =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Document, List<UIView>>();
 
         public UIDocument(Document document) => Document = document;
 
@@ -102,6 +104,7 @@ namespace Autodesk.Revit.UI
 
         public IList<UIView> GetOpenUIViews()
         {
+            var views = open.GetOrCreateValue(Document);
             foreach (var view in Document.Elements.OfType<View>().Where(v => !v.IsTemplate))
                 if (views.All(u => u.ViewId != view.Id)) views.Add(new UIView(view.Id));
             return views;
@@ -302,8 +305,12 @@ namespace Autodesk.Revit.UI.Events
     public class DialogBoxShowingEventArgs : EventArgs
     {
         public string DialogId { get; set; } = "";
-        public string Message { get; set; } = "";
         public int Result { get; private set; }
         public bool OverrideResult(int result) { Result = result; return true; }
+    }
+
+    public class TaskDialogShowingEventArgs : DialogBoxShowingEventArgs
+    {
+        public string Message { get; set; } = "";
     }
 }

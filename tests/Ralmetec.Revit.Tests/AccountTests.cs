@@ -42,7 +42,8 @@ public class AccountTests
     [Fact]
     public void AServerClockWellBehindWhatThisComputerSawMeansTheClockMovedBack()
     {
-        var seen = new DateTime(2026, 6, 1, 10, 0, 0, DateTimeKind.Utc);
+        // The newest log line is read as a time seen too, and the tests write lines now.
+        var seen = DateTime.UtcNow;
         Assert.True(Clock.MovedBack(seen.AddMinutes(-6), TimeSpan.Zero, seen, DateTime.MinValue, long.MaxValue));
         Assert.False(Clock.MovedBack(seen.AddMinutes(-4), TimeSpan.Zero, seen, DateTime.MinValue, long.MaxValue));
         Assert.False(Clock.MovedBack(seen, TimeSpan.Zero, DateTime.MinValue, DateTime.MinValue, long.MaxValue));

@@ -59,9 +59,9 @@ namespace Ralmetec.Revit.Import
             {
                 var read = Materials.FamilyLayers.Read(family);
                 if (read?.Model == null) continue;
-                // A family counts as outside the lock when any of its types still has the
+                // A family counts as outside the lock when none of its types has the
                 // TextureLock.MappingId parameter.
-                var unlocked = family.GetFamilySymbolIds()
+                var unlocked = !family.GetFamilySymbolIds()
                     .Select(doc.GetElement).Any(s => s?.get_Parameter(TextureLock.MappingId) != null);
                 var converted = read.BaseHeight > 0 && ConvertedModel.Cached(read.Source) != null;
                 // A model seen for the first time reads as height 0, not unlocked, not converted.

@@ -69,12 +69,13 @@ static class Placeholder
 
     /// <summary>Draws the plan's own 2D drawing, per view axis, into the drawing views; false when
     /// the plan has none.</summary>
-    public static bool Drawing(Document fam, NativePlan native, Transform toOrigin, List<string> notes)
+    public static bool Drawing(Document fam, NativePlan native, Transform toOrigin, List<string> notes, Action stopHere = null)
     {
         // Null or empty drawings return false, so the caller can fall back to building forms.
         if (native.Drawing == null || native.Drawing.Count == 0) return false;
         foreach (var (view, normal) in DrawingViews(fam))
         {
+            stopHere?.Invoke();
             if (!native.Drawing.TryGetValue(Axis(normal), out var drawing)) continue;
             Draw(fam, view, normal, drawing.Select(l => l.Select(p => toOrigin.OfPoint(Point(p))).ToList()).ToList(), native, toOrigin, notes);
         }
