@@ -24,8 +24,6 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get; set; } = "2024";
         public string Language => LanguageType.English_USA.ToString();
 
-        /// <summary>Raises DocumentOpened (a stand-in helper, not Revit's).</summary>
-        public void Opened(Document document) => DocumentOpened?.Invoke(this, new DocumentOpenedEventArgs(document));
 
         /// <summary>Raises DocumentChanged (a stand-in helper, not Revit's).</summary>
         public void Changed(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
@@ -117,7 +115,6 @@ namespace Autodesk.Revit.DB.Events
         public Document GetDocument() => document;
         public ICollection<ElementId> GetAddedElementIds() => added;
         public ICollection<ElementId> GetModifiedElementIds() => modified;
-        public ICollection<ElementId> GetDeletedElementIds() => deleted;
         public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
         public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
         public IList<string> GetTransactionNames() => names;

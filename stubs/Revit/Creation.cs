@@ -10,18 +10,6 @@ namespace Autodesk.Revit.Creation
         public InstanceBinding NewInstanceBinding(CategorySet categories) => new InstanceBinding(categories);
     }
 
-    public class Document
-    {
-        private readonly DB.Document document;
-        internal Document(DB.Document document) => this.document = document;
-
-        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Autodesk.Revit.DB.Structure.StructuralType type)
-        {
-            document.Modified("place a family");
-            return document.Add(new FamilyInstance { Symbol = symbol, Name = symbol.Name, Category = symbol.Family?.FamilyCategory });
-        }
-    }
-
     public class FamilyItemFactory
     {
         private readonly DB.Document document;
@@ -46,9 +34,4 @@ namespace Autodesk.Revit.Creation
             return document.Add(new ReferencePlane { BubbleEnd = bubbleEnd, FreeEnd = freeEnd });
         }
     }
-}
-
-namespace Autodesk.Revit.DB.Structure
-{
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
 }

@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public IList<Field> ListFields() => new List<Field>(fields.Values);
         public Field GetField(string name) => fields.TryGetValue(name, out var f) ? f : null;
 
         public static Schema Lookup(Guid guid)
@@ -70,7 +69,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
     public class FieldBuilder
     {
-        public FieldBuilder SetSpec(ForgeTypeId spec) => this;
     }
 
     /// <summary>The values of one schema's fields on an element.</summary>

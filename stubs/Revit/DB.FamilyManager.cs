@@ -16,7 +16,6 @@ namespace Autodesk.Revit.DB
         }
         public Definition Definition { get; }
         public bool IsInstance { get; }
-        public bool IsShared => Definition is ExternalDefinition;
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public string Formula { get; internal set; }
         public ElementId Id { get; } = Element.NewId();
@@ -52,7 +51,6 @@ namespace Autodesk.Revit.DB
 
         public FamilyType CurrentType { get; set; }
         public FamilyTypeSet Types => new FamilyTypeSet(types);
-        public IList<FamilyParameter> GetParameters() => parameters;
 
         public FamilyType NewType(string name)
         {

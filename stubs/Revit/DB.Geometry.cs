@@ -25,20 +25,12 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public XYZ Add(XYZ o) => this + o;
-        public XYZ Subtract(XYZ o) => this - o;
         public XYZ Multiply(double s) => this * s;
         public XYZ Divide(double s) => this / s;
         public XYZ Negate() => -this;
         public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public double AngleTo(XYZ o)
-        {
-            double d = GetLength() * o.GetLength();
-            return d == 0 ? 0 : Math.Acos(Math.Max(-1, Math.Min(1, DotProduct(o) / d)));
-        }
         public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
         public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
-        public bool IsZeroLength() => GetLength() < 1e-9;
-        public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
@@ -72,7 +64,6 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
         public double Scale => BasisX.GetLength();
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
         public Transform Inverse
@@ -122,13 +113,6 @@ namespace Autodesk.Revit.DB
         public bool Enabled { get; set; } = true;
     }
 
-    public class Outline
-    {
-        public Outline(XYZ min, XYZ max) { MinimumPoint = min; MaximumPoint = max; }
-        public XYZ MinimumPoint { get; set; }
-        public XYZ MaximumPoint { get; set; }
-    }
-
     public abstract class GeometryObject : APIObject
     {
         public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
@@ -140,10 +124,8 @@ namespace Autodesk.Revit.DB
     {
         protected Curve(params XYZ[] points) => Points = points;
         internal XYZ[] Points { get; }
-        public XYZ GetEndPoint(int end) => end == 0 ? Points[0] : Points[Points.Length - 1];
         public virtual double Length => Enumerable.Range(1, Points.Length - 1).Sum(i => Points[i].DistanceTo(Points[i - 1]));
         public bool IsBound => true;
-        public IList<XYZ> Tessellate() => Points.ToList();
         public abstract Curve CreateTransformed(Transform transform);
         public Reference Reference { get; } = new Reference(ElementId.InvalidElementId);
     }
@@ -160,7 +142,6 @@ namespace Autodesk.Revit.DB
             return new Line(a, b);
         }
 
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction);
         public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(Points[0]), t.OfPoint(Points[1]));
     }
 
@@ -189,7 +170,6 @@ namespace Autodesk.Revit.DB
     {
         private HermiteSpline(XYZ[] points, bool periodic) : base(points) => IsPeriodic = periodic;
         public bool IsPeriodic { get; }
-        public IList<XYZ> ControlPoints => Points.ToList();
 
         public static HermiteSpline Create(IList<XYZ> points, bool periodic)
         {
@@ -219,7 +199,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Curve> curves = new List<Curve>();
         public void Append(Curve curve) => curves.Add(curve);
-        public int NumberOfCurves() => curves.Count;
         public static CurveLoop Create(IList<Curve> curves)
         {
             var loop = new CurveLoop();
@@ -325,7 +304,6 @@ namespace Autodesk.Revit.DB
         public void Add(GeometryObject o) => objects.Add(o);
         public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-        public BoundingBoxXYZ GetBoundingBox() => new BoundingBoxXYZ();
     }
 
     public class GeometryInstance : GeometryObject
@@ -333,7 +311,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
         public Transform Transform { get; set; } = Transform.Identity;
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
-        public GeometryElement GetInstanceGeometry() => SymbolGeometry;
     }
 
     public class Options

@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
         }
 
         public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status == TransactionStatus.Started;
         public FailureHandlingOptions GetFailureHandlingOptions() => options;
         public void SetFailureHandlingOptions(FailureHandlingOptions value) => options = value;
 
@@ -79,9 +78,7 @@ namespace Autodesk.Revit.DB
     {
         private IFailuresPreprocessor preprocessor;
         public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor value) { preprocessor = value; return this; }
-        public IFailuresPreprocessor GetFailuresPreprocessor() => preprocessor;
         public FailureHandlingOptions SetClearAfterRollback(bool clear) => this;
-        public FailureHandlingOptions SetForcedModalHandling(bool modal) => this;
     }
 
     public interface IFailuresPreprocessor
@@ -99,7 +96,6 @@ namespace Autodesk.Revit.DB
         public IList<FailureMessageAccessor> GetFailureMessages() => messages;
         public void DeleteWarning(FailureMessageAccessor message) => messages.Remove(message);
         public void ResolveFailure(FailureMessageAccessor message) => messages.Remove(message);
-        public void DeleteAllWarnings() => messages.RemoveAll(m => m.GetSeverity() == FailureSeverity.Warning);
     }
 
     public class FailureMessageAccessor

@@ -22,7 +22,6 @@ namespace Autodesk.Revit.DB
         public UpdaterId(UI.AddInId addIn, Guid guid) { AddInId = addIn; Guid = guid; }
         public UI.AddInId AddInId { get; }
         public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
         public bool Equals(UpdaterId other) => other is object && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as UpdaterId);
         public override int GetHashCode() => Guid.GetHashCode();
@@ -47,8 +46,6 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetModifiedElementIds() => modified;
         public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
         public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
-        public ICollection<ElementId> GetDeletedElementIds() => deleted;
-        public bool IsChangeTriggered(ElementId id, ChangeType type) => modified.Contains(id) || added.Contains(id);
     }
 
     public static class UpdaterRegistry
@@ -64,7 +61,6 @@ namespace Autodesk.Revit.DB
         }
 
         public static void UnregisterUpdater(UpdaterId id) => registered.Remove(id);
-        public static bool IsUpdaterRegistered(UpdaterId id) => registered.ContainsKey(id);
 
         public static void AddTrigger(UpdaterId id, ElementFilter filter, ChangeType change)
         {
@@ -73,9 +69,5 @@ namespace Autodesk.Revit.DB
         }
 
         public static void AddTrigger(UpdaterId id, Document document, ElementFilter filter, ChangeType change) => AddTrigger(id, filter, change);
-
-        /// <summary>The updaters with a trigger on the element (a stand-in helper, not Revit's).</summary>
-        public static IEnumerable<IUpdater> Triggered(Element element) =>
-            registered.Values.Where(r => r.Triggers.Any(t => t.Item1.PassesFilter(element))).Select(r => r.Updater);
     }
 }

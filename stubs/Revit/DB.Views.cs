@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
         internal readonly HashSet<ElementId> hidden = new HashSet<ElementId>();
         private readonly Dictionary<ElementId, OverrideGraphicSettings> overrides = new Dictionary<ElementId, OverrideGraphicSettings>();
         private readonly HashSet<ElementId> filters = new HashSet<ElementId>();
-        private ViewDisplayModel displayModel;
 
         public ViewType ViewType { get; set; } = ViewType.ThreeD;
         public bool IsTemplate { get; set; }
@@ -45,17 +44,13 @@ namespace Autodesk.Revit.DB
             overrides[category] = settings;
         }
         public bool IsFilterApplied(ElementId filter) => filters.Contains(filter);
-        public void AddFilter(ElementId filter) { Document?.Modified("add a filter"); filters.Add(filter); }
         public void RemoveFilter(ElementId filter) { Document?.Modified("remove a filter"); filters.Remove(filter); }
-        public ICollection<ElementId> GetFilters() => filters.ToList();
-        public void SetFilterVisibility(ElementId filter, bool visible) { }
         public ICollection<ElementId> GetTemplateParameterIds() => parameters.Select(p => p.Id).ToList();
         public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
         public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) { }
         public void ApplyViewTemplateParameters(View template)
         {
             DisplayStyle = template.DisplayStyle;
-            displayModel = template.displayModel;
         }
         public View CreateViewTemplate()
         {
@@ -63,16 +58,6 @@ namespace Autodesk.Revit.DB
             template.IsTemplate = true;
             return Document.Add(template);
         }
-        public ViewDisplayModel GetViewDisplayModel() => displayModel ?? (displayModel = new ViewDisplayModel());
-        public void SetViewDisplayModel(ViewDisplayModel model) => displayModel = model;
-    }
-
-    public class ViewDisplayModel
-    {
-        public bool SmoothEdges { get; set; }
-        public bool EnableSilhouettes { get; set; }
-        public bool ShowHiddenLines { get; set; }
-        public int Transparency { get; set; }
     }
 
     public class ViewPlan : View { }
@@ -116,10 +101,6 @@ namespace Autodesk.Revit.DB
         public RenderingSettings GetRenderingSettings() => rendering;
         public void SetRenderingSettings(RenderingSettings settings) { Document?.Modified("change rendering"); rendering = settings; }
 
-        public static View3D CreatePerspective(Document document, ElementId viewFamilyType) =>
-            document.Add(new View3D { IsPerspective = true, Name = "3D View" });
-        public static View3D CreateIsometric(Document document, ElementId viewFamilyType) =>
-            document.Add(new View3D { Name = "{3D}" });
     }
 
     public class RenderingSettings
@@ -164,26 +145,16 @@ namespace Autodesk.Revit.DB
 
     public class OverrideGraphicSettings
     {
-        public int Transparency { get; private set; }
-        public bool Halftone { get; private set; }
         public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
-        public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
-        public ViewDetailLevel DetailLevel { get; private set; }
-        public OverrideGraphicSettings SetSurfaceTransparency(int t) { Transparency = t; return this; }
-        public OverrideGraphicSettings SetHalftone(bool h) { Halftone = h; return this; }
         public OverrideGraphicSettings SetProjectionLinePatternId(ElementId id) { ProjectionLinePatternId = id; return this; }
-        public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
-        public OverrideGraphicSettings SetDetailLevel(ViewDetailLevel d) { DetailLevel = d; return this; }
     }
 
     public class Color
     {
-        public static Color InvalidColorValue => new Color(0, 0, 0) { IsValid = false };
         public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
         public byte Red { get; }
         public byte Green { get; }
         public byte Blue { get; }
-        public bool IsValid { get; private set; } = true;
     }
 
     public class ParameterFilterElement : Element
@@ -193,8 +164,6 @@ namespace Autodesk.Revit.DB
             document.Add(new ParameterFilterElement { Name = name, Categories = categories });
         public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter filter) =>
             Create(document, name, categories);
-        public static bool IsNameUnique(Document document, string name) =>
-            !document.Elements.OfType<ParameterFilterElement>().Any(f => f.Name == name);
     }
 
     public class LinePatternElement : Element
@@ -211,7 +180,6 @@ namespace Autodesk.Revit.DB
         public LinePattern(string name) => Name = name;
         public string Name { get; }
         private IList<LinePatternSegment> segments = new List<LinePatternSegment>();
-        public IList<LinePatternSegment> GetSegments() => segments;
         public void SetSegments(IList<LinePatternSegment> s) => segments = s;
     }
 
@@ -262,7 +230,6 @@ namespace Autodesk.Revit.DB
         public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
             document.Elements.OfType<GraphicsStyle>().Select(s => s.Id).ToList();
         public void SetLineStyleId(ElementId id) => lineStyle = id;
-        public ElementId GetLineStyleId() => lineStyle;
     }
 
     public class Extrusion : Element

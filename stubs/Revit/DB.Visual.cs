@@ -60,7 +60,6 @@ namespace Autodesk.Revit.DB.Visual
     {
         private IList<double> value = new List<double> { 0.8, 0.8, 0.8, 1 };
         public AssetPropertyDoubleArray4d(string name) : base(name) { }
-        public IList<double> GetValueAsDoubles() => value;
         public void SetValueAsDoubles(IList<double> v) => value = v.ToList();
         internal override AssetProperty Copy() => Copied(new AssetPropertyDoubleArray4d(Name) { value = value.ToList() });
     }

@@ -10,7 +10,7 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 
 namespace Autodesk.Revit.DB
 {
-    public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+    public class ElementId : IEquatable<ElementId>
     {
         public static readonly ElementId InvalidElementId = new ElementId(-1L);
 
@@ -20,12 +20,10 @@ namespace Autodesk.Revit.DB
         public ElementId(BuiltInParameter parameter) => Value = (long)parameter;
 
         public long Value { get; }
-        public int IntegerValue => (int)Value;
 
         public bool Equals(ElementId other) => other is object && other.Value == Value;
         public override bool Equals(object obj) => Equals(obj as ElementId);
         public override int GetHashCode() => Value.GetHashCode();
-        public int CompareTo(ElementId other) => Value.CompareTo(other?.Value ?? long.MinValue);
         public override string ToString() => Value.ToString();
         public static bool operator ==(ElementId a, ElementId b) => a is null ? b is null : a.Equals(b);
         public static bool operator !=(ElementId a, ElementId b) => !(a == b);
@@ -56,15 +54,12 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public override bool IsValidObject => !deleted;
-        public ParameterSet Parameters => new ParameterSet(parameters);
         /// <summary>The geometry this element shows, as set by whoever made it.</summary>
         public GeometryElement Geometry { get; set; } = new GeometryElement();
 
         internal static ElementId NewId() => new ElementId(System.Threading.Interlocked.Increment(ref next));
 
         public Parameter LookupParameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
-        public IList<Parameter> GetParameters(string name) => parameters.Where(p => p.Definition.Name == name).ToList();
-        public IList<Parameter> GetOrderedParameters() => parameters.ToList();
 
         public Parameter get_Parameter(BuiltInParameter parameter) =>
             parameters.FirstOrDefault(p => p.BuiltIn == parameter) ?? AddParameter(parameter.ToString(), SpecTypeId.Int.Integer, parameter);
@@ -92,24 +87,19 @@ namespace Autodesk.Revit.DB
             entities[entity.Schema.GUID] = entity;
         }
         public bool DeleteEntity(Schema schema) => entities.Remove(schema.GUID);
-        public IList<Guid> GetEntitySchemaGuids() => entities.Keys.ToList();
 
-        public ElementId GetTypeId() => TypeId;
         public virtual void ChangeTypeId(ElementId typeId) => TypeId = typeId;
-        public bool CanBeHidden(View view) => true;
         public bool IsHidden(View view) => view?.hidden.Contains(Id) == true;
 
         public static ChangeType GetChangeTypeAny() => ChangeType.Any;
         public static ChangeType GetChangeTypeElementAddition() => ChangeType.Addition;
-        public static ChangeType GetChangeTypeElementDeletion() => ChangeType.Deletion;
         public static ChangeType GetChangeTypeParameter(ElementId parameter) => ChangeType.Parameter;
-        public static ChangeType GetChangeTypeGeometry() => ChangeType.Geometry;
     }
 
     public sealed class ChangeType
     {
-        internal static readonly ChangeType Any = new ChangeType(), Addition = new ChangeType(), Deletion = new ChangeType(),
-            Parameter = new ChangeType(), Geometry = new ChangeType();
+        internal static readonly ChangeType Any = new ChangeType(), Addition = new ChangeType(),
+            Parameter = new ChangeType();
     }
 
     public class ElementType : Element
@@ -140,9 +130,6 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public Category Parent { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
-        public bool AllowsBoundParameters => true;
-        public Dictionary<string, Category> SubCategories { get; } = new Dictionary<string, Category>();
-        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType type) => null;
 
         public static Category GetCategory(Document document, BuiltInCategory builtIn)
         {
@@ -158,12 +145,9 @@ namespace Autodesk.Revit.DB
 
     public enum CategoryType { Model, Annotation, AnalyticalModel, Internal }
 
-    public enum GraphicsStyleType { Projection, Cut }
-
     public class GraphicsStyle : Element
     {
         public Category GraphicsStyleCategory { get; set; }
-        public GraphicsStyleType GraphicsStyleType { get; set; }
     }
 
     /// <summary>A project or family document: the elements it holds, in memory.</summary>
@@ -178,7 +162,6 @@ namespace Autodesk.Revit.DB
             Application = application ?? new ApplicationServices.Application();
             IsFamilyDocument = family;
             FamilyCreate = new Creation.FamilyItemFactory(this);
-            Create = new Creation.Document(this);
             if (family)
             {
                 FamilyManager = new FamilyManager(this);
@@ -201,11 +184,8 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager { get; }
         public Family OwnerFamily { get; }
         public Creation.FamilyItemFactory FamilyCreate { get; }
-        public Creation.Document Create { get; }
         public View ActiveView { get; set; }
         public BindingMap ParameterBindings { get; } = new BindingMap();
-        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
-        public SiteLocation SiteLocation => ActiveProjectLocation.GetSiteLocation();
         public Settings Settings => settings ?? (settings = new Settings(this));
         private Settings settings;
 
@@ -304,8 +284,6 @@ namespace Autodesk.Revit.DB
             return true;
         }
 
-        public void Save() { }
-        public void Save(SaveOptions options) { }
 
         public void SaveAs(string path, SaveAsOptions options = null)
         {
@@ -316,28 +294,8 @@ namespace Autodesk.Revit.DB
             Title = Path.GetFileName(path);
         }
 
-        public void Regenerate() { }
-        public bool IsValidObjectOf(Element element) => element?.Document == this && element.IsValidObject;
-        public ICollection<ElementId> GetDefaultFamilyTypeIds() => new List<ElementId>();
-        public Element GetDefaultElementTypeId(ElementTypeGroup group) => null;
-        public Units GetUnits() => new Units();
-        public PhaseArray Phases { get; } = new PhaseArray();
-        public bool IsDetached => false;
-        public Document ParentDocument => null;
-        public bool Equals(Document other) => ReferenceEquals(this, other);
-        public TransactionStatus? OpenTransactionStatus => open?.GetStatus();
-        public bool IsReadOnlyFile => false;
-        public string GetWorksharingCentralModelPath() => "";
-        public ElementId ActiveViewId => ActiveView?.Id ?? ElementId.InvalidElementId;
-        public ProjectInfo ProjectInformation { get; } = new ProjectInfo();
-        public object GetCloudModelPath() => null;
-        public bool IsModelInCloud => false;
     }
 
-    public class ProjectInfo : Element { }
-    public class PhaseArray : List<Element> { }
-    public class Units { }
-    public enum ElementTypeGroup { }
     public class Settings
     {
         internal Settings(Document document) => Categories = new Categories(document);
@@ -355,26 +313,12 @@ namespace Autodesk.Revit.DB
                 .Select(c => Category.GetCategory(document, c)).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
-    public class SaveOptions { }
 
     public class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
         public int MaximumBackups { get; set; } = 3;
         public bool Compact { get; set; }
-    }
-
-    public class ProjectLocation : Element
-    {
-        private readonly SiteLocation site = new SiteLocation();
-        public SiteLocation GetSiteLocation() => site;
-    }
-
-    public class SiteLocation : Element
-    {
-        public double Latitude { get; set; }
-        public double Longitude { get; set; }
-        public double TimeZone { get; set; }
     }
 
     /// <summary>A shared or project parameter's binding to categories.</summary>
@@ -388,24 +332,9 @@ namespace Autodesk.Revit.DB
             bindings[definition.Name] = binding;
             return true;
         }
-        public bool ReInsert(Definition definition, Binding binding) { bindings[definition.Name] = binding; return true; }
-        public bool ReInsert(Definition definition, Binding binding, ForgeTypeId group) => ReInsert(definition, binding);
         public bool Contains(Definition definition) => bindings.ContainsKey(definition.Name);
         public Binding this[Definition definition] => bindings.TryGetValue(definition.Name, out var b) ? b : null;
-        public int Size => bindings.Count;
         public IEnumerator GetEnumerator() => bindings.Values.GetEnumerator();
-        public DefinitionBindingMapIterator ForwardIterator() => new DefinitionBindingMapIterator(bindings);
-    }
-
-    public class DefinitionBindingMapIterator
-    {
-        private readonly List<KeyValuePair<string, Binding>> items;
-        private int at = -1;
-        internal DefinitionBindingMapIterator(Dictionary<string, Binding> map) => items = map.ToList();
-        public bool MoveNext() => ++at < items.Count;
-        public Definition Key => new InternalDefinition(items[at].Key, SpecTypeId.String.Text);
-        public Binding Current => items[at].Value;
-        public void Reset() => at = -1;
     }
 
     public abstract class Binding
@@ -417,12 +346,6 @@ namespace Autodesk.Revit.DB
     {
         public InstanceBinding() { }
         public InstanceBinding(CategorySet categories) => Categories = categories;
-    }
-
-    public class TypeBinding : Binding
-    {
-        public TypeBinding() { }
-        public TypeBinding(CategorySet categories) => Categories = categories;
     }
 
     public class CategorySet : IEnumerable
@@ -445,8 +368,6 @@ namespace Autodesk.Revit.DB
         }
         public string Name { get; }
         public ForgeTypeId DataType { get; }
-        public ForgeTypeId GetDataType() => DataType;
-        public ForgeTypeId GetGroupTypeId() => GroupTypeId.Data;
     }
 
     public class InternalDefinition : Definition
@@ -535,11 +456,6 @@ namespace Autodesk.Revit.DB
             document.Add(new SharedParameterElement { Name = definition.Name, GuidValue = definition.GUID });
     }
 
-    public class ParameterElement : Element
-    {
-        public InternalDefinition GetDefinition() => new InternalDefinition(Name, SpecTypeId.String.Text);
-    }
-
     public enum StorageType { None, Integer, Double, String, ElementId }
 
     /// <summary>A value on an element, kept as given.</summary>
@@ -577,9 +493,7 @@ namespace Autodesk.Revit.DB
 
         public double AsDouble() => value is double d ? d : value is int i ? i : 0;
         public int AsInteger() => value is int i ? i : 0;
-        public string AsString() => value as string;
         public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
-        public string AsValueString() => value?.ToString() ?? "";
 
         private bool Store(object v)
         {
@@ -593,18 +507,6 @@ namespace Autodesk.Revit.DB
         public bool Set(int v) => (StorageType == StorageType.Integer || StorageType == StorageType.Double) && Store(StorageType == StorageType.Double ? (object)(double)v : v);
         public bool Set(string v) => StorageType == StorageType.String && Store(v);
         public bool Set(ElementId v) => StorageType == StorageType.ElementId && Store(v);
-        public bool SetValueString(string v) => Store(v);
-        public bool ClearValue() { value = null; return true; }
-    }
-
-    public class ParameterSet : IEnumerable<Parameter>
-    {
-        private readonly List<Parameter> items;
-        internal ParameterSet(List<Parameter> items) => this.items = items;
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class ElementSet : IEnumerable<Element>
@@ -630,17 +532,8 @@ namespace Autodesk.Revit.DB
             query = ids.Select(document.GetElement).Where(e => e != null).ToList();
 
         public FilteredElementCollector OfClass(Type type) { query = query.Where(type.IsInstanceOfType); return this; }
-        public FilteredElementCollector OfCategory(BuiltInCategory category) { query = query.Where(e => e.Category?.BuiltInCategory == category); return this; }
-        public FilteredElementCollector OfCategoryId(ElementId id) { query = query.Where(e => e.Category?.Id == id); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { query = query.Where(e => !(e is ElementType)); return this; }
-        public FilteredElementCollector WhereElementIsElementType() { query = query.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) { query = query.Where(filter.PassesFilter); return this; }
-        public FilteredElementCollector Excluding(ICollection<ElementId> ids) { query = query.Where(e => !ids.Contains(e.Id)); return this; }
-        public IList<Element> ToElements() => query.ToList();
-        public ICollection<ElementId> ToElementIds() => query.Select(e => e.Id).ToList();
-        public Element FirstElement() => query.FirstOrDefault();
-        public ElementId FirstElementId() => query.FirstOrDefault()?.Id ?? ElementId.InvalidElementId;
-        public int GetElementCount() => query.Count();
         public IEnumerator<Element> GetEnumerator() => query.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -658,13 +551,6 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => type.IsInstanceOfType(element);
     }
 
-    public class ElementCategoryFilter : ElementFilter
-    {
-        private readonly BuiltInCategory category;
-        public ElementCategoryFilter(BuiltInCategory category) => this.category = category;
-        public override bool PassesFilter(Element element) => element.Category?.BuiltInCategory == category;
-    }
-
     public class ElementMulticategoryFilter : ElementFilter
     {
         private readonly ICollection<BuiltInCategory> categories;
@@ -679,10 +565,4 @@ namespace Autodesk.Revit.DB
         public override bool PassesFilter(Element element) => types.Any(t => t.IsInstanceOfType(element));
     }
 
-    public class LogicalOrFilter : ElementFilter
-    {
-        private readonly ElementFilter a, b;
-        public LogicalOrFilter(ElementFilter a, ElementFilter b) { this.a = a; this.b = b; }
-        public override bool PassesFilter(Element element) => a.PassesFilter(element) || b.PassesFilter(element);
-    }
 }

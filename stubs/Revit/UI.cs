@@ -26,7 +26,6 @@ namespace Autodesk.Revit.UI
     {
         public AddInId(Guid guid) => Guid = guid;
         public Guid Guid { get; }
-        public Guid GetGUID() => Guid;
     }
 
     public class ExternalCommandData
@@ -58,10 +57,7 @@ namespace Autodesk.Revit.UI
             return panel;
         }
 
-        public List<RibbonPanel> GetRibbonPanels() => panels;
 
-        /// <summary>Raises Idling with the given sender (a stand-in helper, not Revit's).</summary>
-        public void RaiseIdling(object sender) => Idling?.Invoke(sender, new IdlingEventArgs());
     }
 
     public class UIApplication
@@ -116,7 +112,6 @@ namespace Autodesk.Revit.UI
             throw new Exceptions.OperationCanceledException("No one is here to place it.");
         }
 
-        public void RefreshActiveView() { }
     }
 
     public class UIView
@@ -215,7 +210,6 @@ namespace Autodesk.Revit.UI
             items.Add(item);
             return item;
         }
-        public IList<RibbonItem> GetItems() => items;
     }
 
     public abstract class RibbonItemData
