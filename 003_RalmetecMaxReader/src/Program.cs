@@ -11,13 +11,15 @@ internal static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length != 2)
-        {
-            Console.Error.WriteLine("usage: Ralmetec.MaxReader <scene.max> <out.obj>");
-            return 64;
-        }
         var clock = Stopwatch.StartNew();
         var summary = new Summary();
+        if (args.Length != 2)
+        {
+            summary.Error = "usage: Ralmetec.MaxReader <scene.max> <out.obj>";
+            Console.Error.WriteLine(summary.Error);
+            Console.WriteLine(summary.ToJson(clock.Elapsed.TotalSeconds));
+            return 64;
+        }
         try
         {
             byte[] file = File.ReadAllBytes(args[0]);
