@@ -370,10 +370,7 @@ public static partial class Converter
     // Letters, digits, - . _ ; everything else becomes "_". Distinct per file.
     private static string SafeName(string name, HashSet<string> used)
     {
-        var sb = new StringBuilder();
-        foreach (char c in name.Trim())
-            sb.Append(char.IsLetterOrDigit(c) || c is '-' or '.' or '_' ? c : '_');
-        string basic = sb.Length == 0 ? "Material" : sb.ToString();
+        string basic = name.Trim().Length == 0 ? "Material" : ObjSink.Clean(name);
         string final = basic;
         int n = 2;
         // A repeated name gets a numeric suffix, for example "Brick", then "Brick_2", then
@@ -435,7 +432,7 @@ public static partial class Converter
     }
 
     // File name for a texture: it must be safe and unique.
-    private static string UniqueFile(string dir, string name, IEnumerable<string> taken)
+    internal static string UniqueFile(string dir, string name, IEnumerable<string> taken)
     {
         string stem = Clean(Path.GetFileNameWithoutExtension(name));
         string ext = Clean(Path.GetExtension(name));

@@ -59,9 +59,8 @@ public sealed class ObjSink : IDisposable
 
     private string Copy(string texture)
     {
-        string stem = Clean(Path.GetFileNameWithoutExtension(texture)), ext = Path.GetExtension(texture);
-        string name = stem + ext;
-        for (int n = 2; !files.Add(name); n++) name = $"{stem}_{n}{ext}";
+        string name = Converter.UniqueFile(dir, Path.GetFileName(texture), files);
+        files.Add(name);
         File.Copy(texture, Path.Combine(dir, name), true);
         return name;
     }
