@@ -400,6 +400,8 @@ namespace Ralmetec.Revit
                                 TaskDialog.Show("IDColab", Import.ImportFailure.Say(ex, Path.GetFileName(model.File) + " could not be imported."));
                                 continue;
                             }
+                            // An overwrite of placed copies returns no type: those copies already show it.
+                            if (symbol == null) continue;
                             // Cancelling the placement is not an error; the family stays loaded.
                             try { uidoc.PromptForFamilyInstancePlacement(symbol); }
                             catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }

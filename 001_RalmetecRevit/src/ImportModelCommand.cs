@@ -75,6 +75,8 @@ namespace Ralmetec.Revit
                     continue;
                 }
                 // Placement runs per model, so each model found is offered for placement in turn.
+                // An overwrite of placed copies returns no type: those copies already show it.
+                if (symbol == null) continue;
                 try { uidoc.PromptForFamilyInstancePlacement(symbol); }
                 catch (Autodesk.Revit.Exceptions.OperationCanceledException) { }
                 catch (Autodesk.Revit.Exceptions.InvalidOperationException ex)

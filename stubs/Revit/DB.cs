@@ -206,7 +206,7 @@ namespace Autodesk.Revit.DB
             return element;
         }
 
-        public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id, out var e) ? e : null;
+        public Element GetElement(ElementId id) => elements.TryGetValue(id ?? throw new Exceptions.ArgumentNullException("id"), out var e) ? e : null;
         public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Element GetElement(Reference reference) => GetElement(reference?.ElementId);
 

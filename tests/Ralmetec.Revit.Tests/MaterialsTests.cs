@@ -128,6 +128,22 @@ public class MaterialsTests
     }
 
     [Fact]
+    public void RepaintNamesEachLayersMaterialAfterItsPickAndSkipsALayerTheFamilyLacks()
+    {
+        var familyDoc = new Document(family: true);
+        using var tx = new Transaction(familyDoc, "test");
+        tx.Start();
+        var manager = familyDoc.FamilyManager;
+        manager.NewType("Chair");
+        manager.Set(manager.AddParameter("Wood", GroupTypeId.Visibility, SpecTypeId.Reference.Material, false), Material.Create(familyDoc, "Chair Wood"));
+
+        var painted = SlotSync.Repaint(familyDoc, new System.Collections.Generic.Dictionary<string, string> { ["Wood"] = "Oak", ["Glass"] = "Clear" }, "Chair");
+
+        Assert.Equal(new[] { "Wood" }, painted.Keys);
+        Assert.Equal("Oak", painted["Wood"]);
+    }
+
+    [Fact]
     public void ALibraryModelAlreadyDownloadedIsTakenFromTheCache()
     {
         var model = new LibraryModel { Id = "m-42", Title = "Oak Chair" };
