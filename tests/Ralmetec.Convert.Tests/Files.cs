@@ -52,8 +52,8 @@ public sealed class Files : IDisposable
             """);
     }
 
-    public ConvertReport Run(string input, string unit = "auto", string up = "auto", string searchRoot = null, long max = Budget.DefaultLimit) =>
-        Converter.Run(new ConvertOptions { Input = input, OutputDir = Out, Unit = unit, Up = up, SearchRoot = searchRoot, MaxTriangles = max });
+    public ConvertReport Run(string input, string searchRoot = null, long max = Budget.DefaultLimit) =>
+        Converter.Run(new ConvertOptions { Input = input, OutputDir = Out, Unit = "auto", Up = "auto", SearchRoot = searchRoot, MaxTriangles = max });
 
     public string Output(string name) => File.ReadAllText(Path.Combine(Out, name));
 

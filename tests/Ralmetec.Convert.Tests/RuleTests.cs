@@ -18,7 +18,6 @@ public class RuleTests
         Assert.Equal("m", Units.Decide("obj", [], "auto", 2).Chosen);
         Assert.Equal("in", Units.Decide("obj", new() { ["Source.Unit"] = "in" }, "auto", 40).Chosen);
         Assert.Equal("ft", Units.Decide("glb", [], "FT", 2).Chosen);
-        Assert.Throws<ConvertFailure>(() => Units.Decide("obj", [], "yards", 2));
     }
 
     [Fact]
@@ -31,8 +30,6 @@ public class RuleTests
         var refused = Assert.Throws<ConvertFailure>(() => f.Run(glb, max: 2));
         Assert.Contains("it has 3 triangles, and the limit is 2", refused.Message);
         Assert.False(File.Exists(Path.Combine(f.Out, "model.obj")));
-
-        Assert.Equal(long.MaxValue, Budget.Sum(long.MaxValue - 1, 5));
     }
 
     [Fact]

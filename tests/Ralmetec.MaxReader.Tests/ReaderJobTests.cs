@@ -56,7 +56,7 @@ public class ReaderJobTests : IDisposable
     {
         var max = new MaxFile();
         int mesh = EditableMesh(max);
-        int mat = Multi(max, "Walls", Standard(max, "Brick", [0.5, 0.25, 0], 1), Standard(max, "Glass", [0, 0, 1], 0.25));
+        int mat = Multi(max, "Walls", Standard(max, "Brick", [0.5, 0.25, 0], 1, @"D:\maps\brick wall.png"), Standard(max, "Glass", [0, 0, 1], 0.25));
         max.Node("Wall", mesh, mat: mat);
 
         var (code, output, _) = Run(max.Save(dir, padding: 5000));
@@ -67,7 +67,7 @@ public class ReaderJobTests : IDisposable
         string obj = File.ReadAllText(Obj);
         Assert.Contains("usemtl Brick\nf 1/1/1 2/2/2 3/3/3\nusemtl Glass\nf 1/1/1 3/3/3 4/4/4\n", obj);
         string mtl = File.ReadAllText(Path.ChangeExtension(Obj, ".mtl"));
-        Assert.Contains("newmtl Brick\nKd 0.5 0.25 0\nd 1\n", mtl);
+        Assert.Contains("newmtl Brick\nKd 0.5 0.25 0\nd 1\nmap_Kd brick wall.png\n", mtl);
         Assert.Contains("newmtl Glass\nKd 0 0 1\nd 0.25\n", mtl);
     }
 
@@ -119,19 +119,6 @@ public class ReaderJobTests : IDisposable
     {
         var v = o.Split('\n').Where(l => l.StartsWith("v ")).Select(l => l.Split(' ').Skip(1).Select(x => Math.Round(double.Parse(x, System.Globalization.CultureInfo.InvariantCulture), 3)).ToArray()).ToList();
         return [.. Enumerable.Range(0, 3).Select(i => v.Min(p => p[i])), .. Enumerable.Range(0, 3).Select(i => v.Max(p => p[i]))];
-    }
-
-    [Fact]
-    public void TheMultiSubIdsPickTheMtlEntryAndTheBitmapNameGoesToMapKd()
-    {
-        var max = new MaxFile();
-        int mat = Multi(max, "Walls", Standard(max, "Brick", [1, 1, 1], 1, @"D:\maps\brick wall.png"), Standard(max, "Glass", [0, 0, 1], 0.5));
-        max.Node("Wall", EditableMesh(max), mat: mat);
-
-        Assert.Equal(0, Run(max.Save(dir)).Code);
-
-        Assert.Equal(["usemtl Brick", "usemtl Glass"], Lines("usemtl"));
-        Assert.Contains("map_Kd brick wall.png", File.ReadAllText(Path.ChangeExtension(Obj, ".mtl")));
     }
 
     [Fact]

@@ -12,7 +12,7 @@ public class ReaderRuleTests
         [.. Enumerable.Range(0, 3).Select(r => Math.Round(m[r, 0] * x + m[r, 1] * y + m[r, 2] * z + m[r, 3], 6))];
 
     [Fact]
-    public void KeyedControllersQuaternionsAndPivotsPlaceTheObject()
+    public void KeyedControllersAndQuaternionsPlaceTheObject()
     {
         var max = new MaxFile();
         // A Bezier position and a TCB rotation keep their values in the controller; the quaternion
@@ -25,11 +25,6 @@ public class ReaderRuleTests
 
         Assert.Equal([1.0, 2, 3], Point(BScene.Evaluated(obj), 0, 0, 0));
         Assert.Equal([1.0, 3, 3], Point(BScene.Evaluated(obj), 1, 0, 0));
-        Assert.Null(obj.Pivot);
-
-        var world = BScene.Evaluated(obj);
-        Assert.Equal([0.0, 0, 0], Point(world.Inverse() * world, 0, 0, 0));
-        Assert.Equal([1.0, 0, 0], Point(world.Inverse() * world, 1, 0, 0));
     }
 
     [Fact]

@@ -365,8 +365,8 @@ namespace Ralmetec.Revit.Import
                 ready.Wait(2000);
             }
 
-            /// <summary>The work is at <paramref name="at"/> (0 to 1) and will next report at
-            /// <paramref name="nextAt"/>; a line replaces the one shown.</summary>
+            // The work is at the first value (0 to 1) and will next report at the second; a line
+            // replaces the one shown.
             public void Report(double at, double nextAt, string line = null)
             {
                 next = Math.Max(at, nextAt);
@@ -378,8 +378,8 @@ namespace Ralmetec.Revit.Import
                 }));
             }
 
-            /// <summary>Runs the work on a worker, with Stop offered and handed to it as its
-            /// cancellation, and gives back its result.</summary>
+            // Runs the work on a worker, with Stop offered and handed to it as its cancellation,
+            // and gives back its result.
             public T Run<T>(Func<CancellationToken, T> work)
             {
                 CanStop(true);
@@ -391,14 +391,14 @@ namespace Ralmetec.Revit.Import
                 finally { CanStop(false); }
             }
 
-            /// <summary>Whether the Stop button is offered.</summary>
+            // Whether the Stop button is offered.
             public void CanStop(bool can)
             {
                 if (dispatcher == null || button == null) return;
                 dispatcher.BeginInvoke(new Action(() => button.IsEnabled = can && !stop.IsCancellationRequested));
             }
 
-            /// <summary>Ends the work here when Stop was pressed.</summary>
+            // Ends the work here when Stop was pressed.
             public void StopHere()
             {
                 stop.Token.ThrowIfCancellationRequested();

@@ -75,7 +75,7 @@ static class Placeholder
         if (native.Drawing == null || native.Drawing.Count == 0) return false;
         foreach (var (view, normal) in DrawingViews(fam))
         {
-            stopHere?.Invoke();
+            if (stopHere != null) stopHere();
             if (!native.Drawing.TryGetValue(Axis(normal), out var drawing)) continue;
             Draw(fam, view, normal, drawing.Select(l => l.Select(p => toOrigin.OfPoint(Point(p))).ToList()).ToList(), native, toOrigin, notes);
         }
