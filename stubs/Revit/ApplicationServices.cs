@@ -22,11 +22,6 @@ namespace Autodesk.Revit.ApplicationServices
         public event EventHandler<DocumentSynchronizedWithCentralEventArgs> DocumentSynchronizedWithCentral;
         public event EventHandler<DocumentClosingEventArgs> DocumentClosing;
         public string VersionNumber { get; set; } = "2024";
-        public string Language => LanguageType.English_USA.ToString();
-
-
-        /// <summary>Raises DocumentChanged (a stand-in helper, not Revit's).</summary>
-        public void Changed(DocumentChangedEventArgs args) => DocumentChanged?.Invoke(this, args);
     }
 
     public class Application : ControlledApplication
@@ -74,47 +69,32 @@ namespace Autodesk.Revit.DB.Events
 
     public class DocumentOpenedEventArgs : RevitAPIEventArgs
     {
-        public DocumentOpenedEventArgs(Document document) => Document = document;
         public Document Document { get; }
     }
 
     public class DocumentEventArgs : RevitAPIEventArgs
     {
-        public DocumentEventArgs(Document document) => Document = document;
         public Document Document { get; }
     }
 
-    public class DocumentSavingEventArgs : DocumentEventArgs { public DocumentSavingEventArgs(Document d) : base(d) { } }
-    public class DocumentSavingAsEventArgs : DocumentEventArgs { public DocumentSavingAsEventArgs(Document d) : base(d) { } }
-    public class DocumentSavedEventArgs : DocumentEventArgs { public DocumentSavedEventArgs(Document d) : base(d) { } }
-    public class DocumentSavedAsEventArgs : DocumentEventArgs { public DocumentSavedAsEventArgs(Document d) : base(d) { } }
-    public class DocumentSynchronizingWithCentralEventArgs : DocumentEventArgs { public DocumentSynchronizingWithCentralEventArgs(Document d) : base(d) { } }
-    public class DocumentSynchronizedWithCentralEventArgs : DocumentEventArgs { public DocumentSynchronizedWithCentralEventArgs(Document d) : base(d) { } }
-    public class DocumentClosingEventArgs : DocumentEventArgs { public DocumentClosingEventArgs(Document d) : base(d) { } }
+    public class DocumentSavingEventArgs : DocumentEventArgs { }
+    public class DocumentSavingAsEventArgs : DocumentEventArgs { }
+    public class DocumentSavedEventArgs : DocumentEventArgs { }
+    public class DocumentSavedAsEventArgs : DocumentEventArgs { }
+    public class DocumentSynchronizingWithCentralEventArgs : DocumentEventArgs { }
+    public class DocumentSynchronizedWithCentralEventArgs : DocumentEventArgs { }
+    public class DocumentClosingEventArgs : DocumentEventArgs { }
 
-    public enum UndoOperation { TransactionCommitted, TransactionUndone, TransactionRedone, TransactionRolledBack, TransactionGroupRolledBack }
+    public enum UndoOperation { TransactionCommitted }
 
     public class DocumentChangedEventArgs : RevitAPIEventArgs
     {
         private readonly Document document;
-        private readonly ICollection<ElementId> added, modified, deleted;
+        private readonly ICollection<ElementId> added, modified;
         private readonly IList<string> names;
-
-        public DocumentChangedEventArgs(Document document, ICollection<ElementId> added, ICollection<ElementId> modified,
-            ICollection<ElementId> deleted, IList<string> transactionNames, UndoOperation operation = UndoOperation.TransactionCommitted)
-        {
-            this.document = document;
-            this.added = added;
-            this.modified = modified;
-            this.deleted = deleted;
-            names = transactionNames;
-            Operation = operation;
-        }
 
         public UndoOperation Operation { get; }
         public Document GetDocument() => document;
-        public ICollection<ElementId> GetAddedElementIds() => added;
-        public ICollection<ElementId> GetModifiedElementIds() => modified;
         public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
         public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
         public IList<string> GetTransactionNames() => names;

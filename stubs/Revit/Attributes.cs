@@ -3,21 +3,11 @@ using System;
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
-
-    public enum RegenerationOption { Manual }
+    public enum TransactionMode { Manual }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class TransactionAttribute : Attribute
     {
-        public TransactionAttribute(TransactionMode mode) => Mode = mode;
-        public TransactionMode Mode { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class RegenerationAttribute : Attribute
-    {
-        public RegenerationAttribute(RegenerationOption option) => Option = option;
-        public RegenerationOption Option { get; }
+        public TransactionAttribute(TransactionMode mode) { }
     }
 }

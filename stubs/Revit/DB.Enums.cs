@@ -62,7 +62,6 @@ namespace Autodesk.Revit.DB
 
     public static class GroupTypeId
     {
-        public static ForgeTypeId Data { get; } = new ForgeTypeId("autodesk.parameter.group:data");
         public static ForgeTypeId Geometry { get; } = new ForgeTypeId("autodesk.parameter.group:geometry");
         public static ForgeTypeId Graphics { get; } = new ForgeTypeId("autodesk.parameter.group:graphics");
         public static ForgeTypeId Materials { get; } = new ForgeTypeId("autodesk.parameter.group:materials");
@@ -74,5 +73,5 @@ namespace Autodesk.Revit.DB
         public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet");
     }
 
-    public enum LanguageType { Unknown = -1, English_USA = 0, German, Spanish, French, Italian, Dutch, Chinese_Simplified, Chinese_Traditional, Japanese, Korean, Russian, Czech, Polish, Hungarian, Brazilian_Portuguese, English_GB }
+    public enum LanguageType { English_USA, English_GB }
 }

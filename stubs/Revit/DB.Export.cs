@@ -31,7 +31,6 @@ namespace Autodesk.Revit.DB
     public class PolylineSegments
     {
         private readonly IList<XYZ> vertices;
-        public PolylineSegments(IList<XYZ> vertices) => this.vertices = vertices;
         public IList<XYZ> GetVertices() => vertices;
     }
 

@@ -19,10 +19,9 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> registered = new Dictionary<Guid, Schema>();
         internal readonly Dictionary<string, Field> fields = new Dictionary<string, Field>();
 
-        internal Schema(Guid guid, string name) { GUID = guid; SchemaName = name; }
+        internal Schema(Guid guid, string name) => GUID = guid;
 
         public Guid GUID { get; }
-        public string SchemaName { get; }
         public Field GetField(string name) => fields.TryGetValue(name, out var f) ? f : null;
 
         public static Schema Lookup(Guid guid)

@@ -9,16 +9,10 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyParameter
     {
-        internal FamilyParameter(Definition definition, bool instance)
-        {
-            Definition = definition;
-            IsInstance = instance;
-        }
+        internal FamilyParameter(Definition definition, bool instance) => Definition = definition;
         public Definition Definition { get; }
-        public bool IsInstance { get; }
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public string Formula { get; internal set; }
-        public ElementId Id { get; } = Element.NewId();
         public IList<Parameter> AssociatedParameters { get; } = new List<Parameter>();
     }
 
@@ -27,9 +21,7 @@ namespace Autodesk.Revit.DB
         internal readonly Dictionary<FamilyParameter, object> values = new Dictionary<FamilyParameter, object>();
         internal FamilyType(string name) => Name = name;
         public string Name { get; }
-        public bool HasValue(FamilyParameter p) => values.ContainsKey(p);
         public int? AsInteger(FamilyParameter p) => values.TryGetValue(p, out var v) && v is int i ? i : (int?)null;
-        public double? AsDouble(FamilyParameter p) => values.TryGetValue(p, out var v) && v is double d ? d : (double?)null;
         public ElementId AsElementId(FamilyParameter p) => values.TryGetValue(p, out var v) ? v as ElementId : null;
     }
 
@@ -37,7 +29,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<FamilyType> types;
         internal FamilyTypeSet(List<FamilyType> types) => this.types = types;
-        public int Size => types.Count;
         public IEnumerator GetEnumerator() => types.GetEnumerator();
     }
 
@@ -104,7 +95,7 @@ namespace Autodesk.Revit.DB
         public bool ThisViewOnly { get; set; }
     }
 
-    public enum ImportPlacement { Origin, Centered, Shared, Site }
+    public enum ImportPlacement { Origin }
 
     public class OBJImportOptions : BaseImportOptions
     {

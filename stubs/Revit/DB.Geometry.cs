@@ -12,19 +12,16 @@ namespace Autodesk.Revit.DB
     {
         public static readonly XYZ Zero = new XYZ(0, 0, 0), BasisX = new XYZ(1, 0, 0), BasisY = new XYZ(0, 1, 0), BasisZ = new XYZ(0, 0, 1);
 
-        public XYZ() { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : Z;
 
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { double l = GetLength(); return l > 0 ? this / l : Zero; }
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
-        public XYZ Add(XYZ o) => this + o;
         public XYZ Multiply(double s) => this * s;
         public XYZ Divide(double s) => this / s;
         public XYZ Negate() => -this;
@@ -43,19 +40,12 @@ namespace Autodesk.Revit.DB
 
     public class UV
     {
-        public UV(double u, double v) { U = u; V = v; }
-        public double U { get; }
-        public double V { get; }
+        public UV(double u, double v) { }
     }
 
     /// <summary>An affine transform: origin and three basis vectors.</summary>
     public class Transform
     {
-        public Transform(Transform source)
-        {
-            Origin = source.Origin; BasisX = source.BasisX; BasisY = source.BasisY; BasisZ = source.BasisZ;
-        }
-
         private Transform(XYZ origin, XYZ x, XYZ y, XYZ z) { Origin = origin; BasisX = x; BasisY = y; BasisZ = z; }
 
         public static Transform Identity => new Transform(XYZ.Zero, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
@@ -64,25 +54,7 @@ namespace Autodesk.Revit.DB
         public XYZ BasisX { get; set; }
         public XYZ BasisY { get; set; }
         public XYZ BasisZ { get; set; }
-        public double Scale => BasisX.GetLength();
         public double Determinant => BasisX.DotProduct(BasisY.CrossProduct(BasisZ));
-        public Transform Inverse
-        {
-            get
-            {
-                double d = Determinant;
-                var rx = BasisY.CrossProduct(BasisZ) / d;
-                var ry = BasisZ.CrossProduct(BasisX) / d;
-                var rz = BasisX.CrossProduct(BasisY) / d;
-                // The rows of the inverse of [X Y Z] are rx, ry, rz.
-                var x = new XYZ(rx.X, ry.X, rz.X);
-                var y = new XYZ(rx.Y, ry.Y, rz.Y);
-                var z = new XYZ(rx.Z, ry.Z, rz.Z);
-                var inverse = new Transform(XYZ.Zero, x, y, z);
-                inverse.Origin = -inverse.OfVector(Origin);
-                return inverse;
-            }
-        }
 
         public static Transform CreateTranslation(XYZ offset) => new Transform(offset, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -102,21 +74,16 @@ namespace Autodesk.Revit.DB
         public Transform Multiply(Transform right) =>
             new Transform(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
         public Transform ScaleBasis(double scale) => new Transform(Origin, BasisX * scale, BasisY * scale, BasisZ * scale);
-        public static Transform operator *(Transform a, Transform b) => a.Multiply(b);
     }
 
     public class BoundingBoxXYZ
     {
         public XYZ Min { get; set; } = XYZ.Zero;
         public XYZ Max { get; set; } = XYZ.Zero;
-        public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public abstract class GeometryObject : APIObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-        public bool Visibility { get; set; } = true;
     }
 
     /// <summary>A curve by its points: the ends, and for an arc a point on it.</summary>
@@ -125,24 +92,17 @@ namespace Autodesk.Revit.DB
         protected Curve(params XYZ[] points) => Points = points;
         internal XYZ[] Points { get; }
         public virtual double Length => Enumerable.Range(1, Points.Length - 1).Sum(i => Points[i].DistanceTo(Points[i - 1]));
-        public bool IsBound => true;
-        public abstract Curve CreateTransformed(Transform transform);
-        public Reference Reference { get; } = new Reference(ElementId.InvalidElementId);
     }
 
     public class Line : Curve
     {
         private Line(XYZ a, XYZ b) : base(a, b) { }
-        public XYZ Direction => (Points[1] - Points[0]).Normalize();
-        public XYZ Origin => Points[0];
 
         public static Line CreateBound(XYZ a, XYZ b)
         {
             if (a.DistanceTo(b) < 1.0 / 256 / 12) throw new Exceptions.ArgumentsInconsistentException("The line is too short.");
             return new Line(a, b);
         }
-
-        public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(Points[0]), t.OfPoint(Points[1]));
     }
 
     public class Arc : Curve
@@ -156,28 +116,17 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("The three points lie on one line.");
             return new Arc(end0, end1, pointOnArc);
         }
-
-        public static Arc Create(Plane plane, double radius, double start, double end)
-        {
-            XYZ At(double a) => plane.Origin + plane.XVec * (radius * Math.Cos(a)) + plane.YVec * (radius * Math.Sin(a));
-            return new Arc(At(start), At(end), At((start + end) / 2));
-        }
-
-        public override Curve CreateTransformed(Transform t) => new Arc(t.OfPoint(Points[0]), t.OfPoint(Points[2]), t.OfPoint(Points[1]));
     }
 
     public class HermiteSpline : Curve
     {
-        private HermiteSpline(XYZ[] points, bool periodic) : base(points) => IsPeriodic = periodic;
-        public bool IsPeriodic { get; }
+        private HermiteSpline(XYZ[] points) : base(points) { }
 
         public static HermiteSpline Create(IList<XYZ> points, bool periodic)
         {
             if (points.Count < 2) throw new Exceptions.ArgumentException("A spline needs two points.");
-            return new HermiteSpline(points.ToArray(), periodic);
+            return new HermiteSpline(points.ToArray());
         }
-
-        public override Curve CreateTransformed(Transform t) => new HermiteSpline(Points.Select(t.OfPoint).ToArray(), IsPeriodic);
     }
 
     public class Plane : GeometryObject
@@ -234,7 +183,6 @@ namespace Autodesk.Revit.DB
         public XYZ Direction { get; set; } = XYZ.BasisZ;
         public double Depth { get; set; }
         public double Volume { get; set; }
-        public double SurfaceArea { get; set; }
         public XYZ ComputeCentroid()
         {
             var points = Profile.SelectMany(l => l).SelectMany(c => c.Points).ToList();
@@ -287,21 +235,18 @@ namespace Autodesk.Revit.DB
     {
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
         public IList<XYZ> Vertices { get; set; } = new List<XYZ>();
-        public int NumTriangles { get; set; }
     }
 
     public class Face : GeometryObject
     {
-        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
         public XYZ Normal { get; set; } = XYZ.BasisZ;
         public XYZ ComputeNormal(UV point) => Normal;
     }
 
-    /// <summary>The geometry of an element: the objects put into it.</summary>
+    /// <summary>The geometry of an element: the objects it holds.</summary>
     public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
     {
         private readonly List<GeometryObject> objects = new List<GeometryObject>();
-        public void Add(GeometryObject o) => objects.Add(o);
         public IEnumerator<GeometryObject> GetEnumerator() => objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -309,25 +254,17 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         public GeometryElement SymbolGeometry { get; set; } = new GeometryElement();
-        public Transform Transform { get; set; } = Transform.Identity;
         public GeometryElement GetSymbolGeometry() => SymbolGeometry;
     }
 
     public class Options
     {
-        public bool ComputeReferences { get; set; }
-        public bool IncludeNonVisibleObjects { get; set; }
-        public View View { get; set; }
-        public ViewDetailLevel DetailLevel { get; set; }
     }
-
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
 
     public class Reference
     {
         public Reference(ElementId id) => ElementId = id;
         public ElementId ElementId { get; }
-        public XYZ GlobalPoint { get; set; }
         public UV UVPoint { get; set; } = new UV(0, 0);
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.Revit.DB
 {
-    public enum FindReferenceTarget { Element, Mesh, Edge, Curve, Face, All }
+    public enum FindReferenceTarget { Face, All }
 
     public class ElementIsElementTypeFilter : ElementFilter
     {
@@ -23,7 +23,6 @@ namespace Autodesk.Revit.DB
     public class ReferenceWithContext
     {
         private readonly Reference reference;
-        public ReferenceWithContext(Reference reference, double proximity) { this.reference = reference; Proximity = proximity; }
         public double Proximity { get; }
         public Reference GetReference() => reference;
     }

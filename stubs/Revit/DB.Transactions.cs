@@ -30,8 +30,6 @@ namespace Autodesk.Revit.DB
             return status = TransactionStatus.Started;
         }
 
-        public TransactionStatus Start(string name) { Name = name; return Start(); }
-
         public TransactionStatus Commit()
         {
             if (status != TransactionStatus.Started) throw new Exceptions.InvalidOperationException("The transaction has not started.");
@@ -63,14 +61,10 @@ namespace Autodesk.Revit.DB
 
     public class TransactionGroup : IDisposable
     {
-        private TransactionStatus status = TransactionStatus.Uninitialized;
         public TransactionGroup(Document document, string name = "") => Name = name;
         public string Name { get; set; }
-        public TransactionStatus Start() => status = TransactionStatus.Started;
-        public TransactionStatus Assimilate() => status = TransactionStatus.Committed;
-        public TransactionStatus Commit() => status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => status = TransactionStatus.RolledBack;
-        public TransactionStatus GetStatus() => status;
+        public TransactionStatus Start() => TransactionStatus.Started;
+        public TransactionStatus Assimilate() => TransactionStatus.Committed;
         public void Dispose() { }
     }
 
@@ -101,7 +95,6 @@ namespace Autodesk.Revit.DB
     public class FailureMessageAccessor
     {
         private readonly FailureSeverity severity;
-        public FailureMessageAccessor(FailureSeverity severity, string text) { this.severity = severity; Text = text; }
         public string Text { get; }
         public FailureSeverity GetSeverity() => severity;
         public bool HasResolutions() => severity == FailureSeverity.Error;

@@ -15,12 +15,11 @@ namespace Autodesk.Revit.DB
         string GetAdditionalInformation();
     }
 
-    public enum ChangePriority { GridsLevelsReferencePlanes, Annotations, Views, FloorsRoofsStructuralWalls, DoorsOpeningsWindows, FreeStandingComponents, Structure, MEPAccessoriesFittingsSegmentsWires, MEPFixtures, MEPSystems, MEPCalculations, RoomsSpacesZones, Rebar, Connections }
+    public enum ChangePriority { Views, DoorsOpeningsWindows }
 
     public class UpdaterId : IEquatable<UpdaterId>
     {
-        public UpdaterId(UI.AddInId addIn, Guid guid) { AddInId = addIn; Guid = guid; }
-        public UI.AddInId AddInId { get; }
+        public UpdaterId(UI.AddInId addIn, Guid guid) => Guid = guid;
         public Guid Guid { get; }
         public bool Equals(UpdaterId other) => other is object && other.Guid == Guid;
         public override bool Equals(object obj) => Equals(obj as UpdaterId);
@@ -31,21 +30,11 @@ namespace Autodesk.Revit.DB
     public class UpdaterData
     {
         private readonly Document document;
-        private readonly ICollection<ElementId> added, modified, deleted;
-
-        public UpdaterData(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted)
-        {
-            this.document = document;
-            this.added = added;
-            this.modified = modified;
-            this.deleted = deleted;
-        }
+        private readonly ICollection<ElementId> added, modified;
 
         public Document GetDocument() => document;
         public ICollection<ElementId> GetAddedElementIds() => added;
         public ICollection<ElementId> GetModifiedElementIds() => modified;
-        public ICollection<ElementId> GetAddedElementIds(ElementFilter filter) => added.Where(id => filter.PassesFilter(document, id)).ToList();
-        public ICollection<ElementId> GetModifiedElementIds(ElementFilter filter) => modified.Where(id => filter.PassesFilter(document, id)).ToList();
     }
 
     public static class UpdaterRegistry

@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Section, DrawingSheet, Schedule, Legend }
+    public enum ViewType { FloorPlan, Elevation, ThreeD }
 
     public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors, RealisticWithEdges }
 
@@ -19,10 +19,8 @@ namespace Autodesk.Revit.DB
         public ViewType ViewType { get; set; } = ViewType.ThreeD;
         public bool IsTemplate { get; set; }
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
-        public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Medium;
         public XYZ ViewDirection { get; set; } = -XYZ.BasisZ;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
-        public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ Origin { get; set; } = XYZ.Zero;
         public bool CropBoxActive { get; set; }
         public bool CropBoxVisible { get; set; }
@@ -84,7 +82,6 @@ namespace Autodesk.Revit.DB
 
         public bool IsPerspective { get; set; }
         public bool IsLocked { get; set; }
-        public bool IsSectionBoxActive { get; set; }
 
         public ViewOrientation3D GetOrientation() => orientation;
 
@@ -151,19 +148,12 @@ namespace Autodesk.Revit.DB
 
     public class Color
     {
-        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+        public Color(byte red, byte green, byte blue) => Red = red;
         public byte Red { get; }
-        public byte Green { get; }
-        public byte Blue { get; }
     }
 
     public class ParameterFilterElement : Element
     {
-        public ICollection<ElementId> Categories { get; set; } = new List<ElementId>();
-        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories) =>
-            document.Add(new ParameterFilterElement { Name = name, Categories = categories });
-        public static ParameterFilterElement Create(Document document, string name, ICollection<ElementId> categories, ElementFilter filter) =>
-            Create(document, name, categories);
     }
 
     public class LinePatternElement : Element
@@ -187,9 +177,7 @@ namespace Autodesk.Revit.DB
 
     public class LinePatternSegment
     {
-        public LinePatternSegment(LinePatternSegmentType type, double length) { Type = type; Length = length; }
-        public LinePatternSegmentType Type { get; }
-        public double Length { get; }
+        public LinePatternSegment(LinePatternSegmentType type, double length) { }
     }
 
     public class SketchPlane : Element
@@ -255,8 +243,7 @@ namespace Autodesk.Revit.DB
 
     public class FamilyElementVisibility
     {
-        public FamilyElementVisibility(FamilyElementVisibilityType type) => Type = type;
-        public FamilyElementVisibilityType Type { get; }
+        public FamilyElementVisibility(FamilyElementVisibilityType type) { }
         public bool IsShownInTopBottom { get; set; } = true;
         public bool IsShownInFrontBack { get; set; } = true;
         public bool IsShownInLeftRight { get; set; } = true;

@@ -134,7 +134,6 @@ namespace Autodesk.Revit.DB.Visual
         }
 
         public void Cancel() => element = null;
-        public bool IsActive => element != null;
         public void Dispose() { }
     }
 }

@@ -50,8 +50,6 @@ namespace Autodesk.Revit.DB
         public Category Category { get; set; }
         public bool Pinned { get; set; }
         public ElementId GroupId { get; set; } = ElementId.InvalidElementId;
-        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
-        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
         public override bool IsValidObject => !deleted;
         /// <summary>The geometry this element shows, as set by whoever made it.</summary>
@@ -105,12 +103,6 @@ namespace Autodesk.Revit.DB
     public class ElementType : Element
     {
         public string FamilyName { get; set; } = "";
-        public ElementType Duplicate(string name)
-        {
-            var copy = (ElementType)MemberwiseClone();
-            copy.Name = name;
-            return Document.Add(copy);
-        }
     }
 
     /// <summary>Revit's categories, with the ids the add-in compares.</summary>
@@ -128,7 +120,6 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; set; }
         public BuiltInCategory BuiltInCategory { get; }
-        public Category Parent { get; set; }
         public CategoryType CategoryType { get; set; } = CategoryType.Model;
 
         public static Category GetCategory(Document document, BuiltInCategory builtIn)
@@ -143,7 +134,7 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, ElementId id) => GetCategory(document, (BuiltInCategory)id.Value);
     }
 
-    public enum CategoryType { Model, Annotation, AnalyticalModel, Internal }
+    public enum CategoryType { Model }
 
     public class GraphicsStyle : Element
     {
@@ -317,22 +308,18 @@ namespace Autodesk.Revit.DB
     public class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
-        public int MaximumBackups { get; set; } = 3;
-        public bool Compact { get; set; }
     }
 
     /// <summary>A shared or project parameter's binding to categories.</summary>
     public class BindingMap : IEnumerable
     {
         private readonly Dictionary<string, Binding> bindings = new Dictionary<string, Binding>();
-        public bool Insert(Definition definition, Binding binding) => Insert(definition, binding, null);
         public bool Insert(Definition definition, Binding binding, ForgeTypeId group)
         {
             if (bindings.ContainsKey(definition.Name)) return false;
             bindings[definition.Name] = binding;
             return true;
         }
-        public bool Contains(Definition definition) => bindings.ContainsKey(definition.Name);
         public Binding this[Definition definition] => bindings.TryGetValue(definition.Name, out var b) ? b : null;
         public IEnumerator GetEnumerator() => bindings.Values.GetEnumerator();
     }
@@ -344,7 +331,6 @@ namespace Autodesk.Revit.DB
 
     public class InstanceBinding : Binding
     {
-        public InstanceBinding() { }
         public InstanceBinding(CategorySet categories) => Categories = categories;
     }
 
@@ -352,9 +338,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Category> items = new List<Category>();
         public bool Insert(Category category) { if (items.Contains(category)) return false; items.Add(category); return true; }
-        public bool Contains(Category category) => items.Contains(category);
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
@@ -373,9 +356,6 @@ namespace Autodesk.Revit.DB
     public class InternalDefinition : Definition
     {
         public InternalDefinition(string name, ForgeTypeId type) : base(name, type) { }
-        public BuiltInParameter BuiltInParameter { get; set; } = BuiltInParameter.INVALID;
-        public bool VariesAcrossGroups { get; set; }
-        public bool Visible { get; set; } = true;
     }
 
     public class ExternalDefinition : Definition
@@ -384,7 +364,6 @@ namespace Autodesk.Revit.DB
         public Guid GUID { get; }
         public bool Visible { get; set; } = true;
         public string Description { get; set; } = "";
-        public DefinitionGroup OwnerGroup { get; internal set; }
     }
 
     public class ExternalDefinitionCreationOptions
@@ -398,8 +377,6 @@ namespace Autodesk.Revit.DB
         public ForgeTypeId Type { get; }
         public Guid GUID { get; set; } = Guid.NewGuid();
         public bool Visible { get; set; } = true;
-        public bool UserModifiable { get; set; } = true;
-        public bool HideWhenNoValue { get; set; }
         public string Description { get; set; } = "";
     }
 
@@ -414,19 +391,16 @@ namespace Autodesk.Revit.DB
         private readonly List<DefinitionGroup> groups = new List<DefinitionGroup>();
         public DefinitionGroup Create(string name)
         {
-            var g = new DefinitionGroup(name);
+            var g = new DefinitionGroup();
             groups.Add(g);
             return g;
         }
-        public DefinitionGroup get_Item(string name) => groups.FirstOrDefault(g => g.Name == name);
         public IEnumerator<DefinitionGroup> GetEnumerator() => groups.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class DefinitionGroup
     {
-        public DefinitionGroup(string name) => Name = name;
-        public string Name { get; }
         public Definitions Definitions { get; } = new Definitions();
     }
 
@@ -440,8 +414,6 @@ namespace Autodesk.Revit.DB
             items.Add(d);
             return d;
         }
-        public Definition get_Item(string name) => items.FirstOrDefault(d => d.Name == name);
-        public int Size => items.Count;
         public IEnumerator<Definition> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -452,8 +424,6 @@ namespace Autodesk.Revit.DB
         public InternalDefinition GetDefinition() => new InternalDefinition(Name, SpecTypeId.String.Text);
         public static SharedParameterElement Lookup(Document document, Guid guid) =>
             document.Elements.OfType<SharedParameterElement>().FirstOrDefault(s => s.GuidValue == guid);
-        public static SharedParameterElement Create(Document document, ExternalDefinition definition) =>
-            document.Add(new SharedParameterElement { Name = definition.Name, GuidValue = definition.GUID });
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
@@ -478,7 +448,6 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; set; }
         public bool IsReadOnly { get; set; }
         public bool IsShared { get; set; }
-        public bool UserModifiable { get; set; } = true;
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public bool HasValue => value != null;
 
@@ -512,11 +481,6 @@ namespace Autodesk.Revit.DB
     public class ElementSet : IEnumerable<Element>
     {
         private readonly List<Element> items = new List<Element>();
-        public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
-        public bool Contains(Element element) => items.Contains(element);
-        public int Size => items.Count;
-        public bool IsEmpty => items.Count == 0;
-        public void Clear() => items.Clear();
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -527,9 +491,6 @@ namespace Autodesk.Revit.DB
         private IEnumerable<Element> query;
 
         public FilteredElementCollector(Document document) => query = document.Elements.ToList();
-        public FilteredElementCollector(Document document, ElementId viewId) : this(document) { }
-        public FilteredElementCollector(Document document, ICollection<ElementId> ids) =>
-            query = ids.Select(document.GetElement).Where(e => e != null).ToList();
 
         public FilteredElementCollector OfClass(Type type) { query = query.Where(type.IsInstanceOfType); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { query = query.Where(e => !(e is ElementType)); return this; }

@@ -24,8 +24,6 @@ namespace Autodesk.Revit.UI
 
     public class AddInId
     {
-        public AddInId(Guid guid) => Guid = guid;
-        public Guid Guid { get; }
     }
 
     public class ExternalCommandData
@@ -36,12 +34,6 @@ namespace Autodesk.Revit.UI
     public class UIControlledApplication
     {
         private readonly List<RibbonPanel> panels = new List<RibbonPanel>();
-
-        public UIControlledApplication(ApplicationServices.ControlledApplication application, AddInId addIn)
-        {
-            ControlledApplication = application;
-            ActiveAddInId = addIn;
-        }
 
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
         public AddInId ActiveAddInId { get; }
@@ -56,8 +48,6 @@ namespace Autodesk.Revit.UI
             panels.Add(panel);
             return panel;
         }
-
-
     }
 
     public class UIApplication
@@ -67,10 +57,7 @@ namespace Autodesk.Revit.UI
         public ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; }
-        public AddInId ActiveAddInId { get; set; }
         public event EventHandler<IdlingEventArgs> Idling;
-        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
-        public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
         internal readonly List<RevitCommandId> posted = new List<RevitCommandId>();
 
         public bool CanPostCommand(RevitCommandId command) => command != null;
@@ -81,8 +68,7 @@ namespace Autodesk.Revit.UI
 
     public class RevitCommandId
     {
-        private RevitCommandId(PostableCommand command) => Command = command;
-        public PostableCommand Command { get; }
+        private RevitCommandId(PostableCommand command) { }
         public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command);
     }
 
@@ -130,7 +116,6 @@ namespace Autodesk.Revit.UI
             var mid = (corners[0] + corners[1]) / 2;
             corners = corners.Select(c => mid + (c - mid) / factor).ToList();
         }
-        public void Close() { }
     }
 
     public class Rectangle
@@ -153,27 +138,17 @@ namespace Autodesk.Revit.UI
     /// <summary>A request for Revit to run a handler when it can; Raise queues it.</summary>
     public class ExternalEvent : IDisposable
     {
-        private readonly IExternalEventHandler handler;
-        private ExternalEvent(IExternalEventHandler handler) => this.handler = handler;
         public bool IsPending { get; private set; }
-        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent();
         public ExternalEventRequest Raise() { IsPending = true; return ExternalEventRequest.Accepted; }
-
-        /// <summary>Runs the handler if raised, as Revit would at its next chance (a stand-in helper, not Revit's).</summary>
-        public void Run(UIApplication app)
-        {
-            if (!IsPending) return;
-            IsPending = false;
-            handler.Execute(app);
-        }
 
         public void Dispose() { }
     }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+    public enum TaskDialogResult { None = 0, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002 }
 
     [Flags]
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogCommonButtons { None = 0, Cancel = 8 }
 
     public enum TaskDialogCommandLinkId { CommandLink1 = 1001, CommandLink2, CommandLink3, CommandLink4 }
 
@@ -188,7 +163,6 @@ namespace Autodesk.Revit.UI
         public bool TitleAutoPrefix { get; set; } = true;
         public string MainInstruction { get; set; }
         public string MainContent { get; set; }
-        public string FooterText { get; set; }
         public TaskDialogCommonButtons CommonButtons { get; set; }
         public TaskDialogResult DefaultButton { get; set; }
 
@@ -202,8 +176,7 @@ namespace Autodesk.Revit.UI
     public class RibbonPanel
     {
         private readonly List<RibbonItem> items = new List<RibbonItem>();
-        internal RibbonPanel(string name) => Name = name;
-        public string Name { get; }
+        internal RibbonPanel(string name) { }
         public RibbonItem AddItem(RibbonItemData data)
         {
             var item = data.Make();
@@ -226,11 +199,9 @@ namespace Autodesk.Revit.UI
         protected ButtonData(string name, string text, string assembly, string className) : base(name)
         {
             Text = text;
-            AssemblyName = assembly;
             ClassName = className;
         }
         public string Text { get; set; }
-        public string AssemblyName { get; }
         public string ClassName { get; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
@@ -244,10 +215,8 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(string name) => Name = name;
-        public string Name { get; }
+        protected RibbonItem(string name) { }
         public string ToolTip { get; set; }
-        public bool Enabled { get; set; } = true;
     }
 
     public class PushButton : RibbonItem
@@ -255,11 +224,9 @@ namespace Autodesk.Revit.UI
         internal PushButton(PushButtonData data) : base(data.Name)
         {
             ToolTip = data.ToolTip;
-            ClassName = data.ClassName;
             LargeImage = data.LargeImage;
             Image = data.Image;
         }
-        public string ClassName { get; }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
     }
@@ -285,15 +252,7 @@ namespace Autodesk.Revit.UI.Events
 
     public class ViewActivatedEventArgs : EventArgs
     {
-        public ViewActivatedEventArgs(Document document, View current, View previous)
-        {
-            Document = document;
-            CurrentActiveView = current;
-            PreviousActiveView = previous;
-        }
-        public Document Document { get; }
         public View CurrentActiveView { get; }
-        public View PreviousActiveView { get; }
     }
 
     public class DialogBoxShowingEventArgs : EventArgs

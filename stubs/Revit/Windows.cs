@@ -19,7 +19,6 @@ namespace Autodesk.Windows
     public class RibbonTab
     {
         public string Id { get; set; }
-        public string Title { get; set; }
         public ObservableCollection<RibbonPanel> Panels { get; } = new ObservableCollection<RibbonPanel>();
     }
 

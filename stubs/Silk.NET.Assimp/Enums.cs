@@ -23,8 +23,6 @@ public enum PropertyTypeInfo : uint
     Float = 1,
     Double = 2,
     String = 3,
-    Integer = 4,
-    Buffer = 5,
 }
 
 public enum TextureType
@@ -44,5 +42,4 @@ public enum MetadataType
     Double = 4,
     Aistring = 5,
     Aivector3D = 6,
-    Aimetadata = 7,
 }

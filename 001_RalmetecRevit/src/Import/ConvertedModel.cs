@@ -49,8 +49,6 @@ namespace Ralmetec.Revit.Import
         /// <summary>The name the OBJ's usemtl gives the layer.</summary>
         public string ObjName { get; set; }
         public float[] Diffuse { get; set; }
-        public float Opacity { get; set; } = 1;
-        public float? Metallic { get; set; }
         public float? Roughness { get; set; }
         /// <summary>The texture's file name beside the OBJ.</summary>
         public string Texture { get; set; }
