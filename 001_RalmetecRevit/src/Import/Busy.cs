@@ -146,7 +146,8 @@ namespace Ralmetec.Revit.Import
             private TextBlock text;
             private System.Windows.Window window;
 
-            internal Status(string title, string line)
+            // extend, when given, adds to the window on its own thread before it is shown.
+            internal Status(string title, string line, Action<System.Windows.Window, TextBlock> extend = null)
             {
                 IntPtr revit = Process.GetCurrentProcess().MainWindowHandle;
                 var thread = new System.Threading.Thread(() =>
@@ -177,6 +178,7 @@ namespace Ralmetec.Revit.Import
                         // dismissed by the user.
                         window.Closing += (_, e) => { e.Cancel = !finished; };
                         Place(window, revit);
+                        if (extend != null) extend(window, text);
                         window.Show();
                     }
                     catch (Exception ex)
@@ -294,75 +296,33 @@ namespace Ralmetec.Revit.Import
         public sealed class Progress : IDisposable
         {
             private readonly CancellationTokenSource stop = new CancellationTokenSource();
-            private readonly ManualResetEventSlim ready = new ManualResetEventSlim();
-            private volatile bool finished;
-            private System.Windows.Threading.Dispatcher dispatcher;
-            private TextBlock text;
+            private readonly Status status;
             private ProgressBar bar;
             private Button button;
-            private System.Windows.Window window;
             private double next;
 
             internal Progress(string title, string line)
             {
-                var thread = new System.Threading.Thread(() =>
+                status = new Status(title, line, (window, text) =>
                 {
-                    try
-                    {
-                        dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
-                        text = new TextBlock { Text = line, Foreground = Ui.Muted, FontSize = 13, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 14) };
-                        var card = Card(title, text);
-                        var stack = (StackPanel)card.Child;
-                        // The card's bar runs without end; this one shows how far the work is.
-                        bar = (ProgressBar)stack.Children[2];
-                        bar.IsIndeterminate = false;
-                        bar.Maximum = 1;
-                        button = new Button { Content = "Stop", Height = 38, FontSize = 14, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 18, 0, 0), IsEnabled = false };
-                        Ui.StyleSecondary(button);
-                        button.Click += (_, __) => { stop.Cancel(); button.IsEnabled = false; text.Text = "Stopping at the next safe point."; };
-                        stack.Children.Add(button);
-                        window = new System.Windows.Window
-                        {
-                            Title = "DalriBex",
-                            Width = 380,
-                            SizeToContent = SizeToContent.Height,
-                            ResizeMode = ResizeMode.NoResize,
-                            ShowInTaskbar = false,
-                            ShowActivated = false,
-                            Topmost = true,
-                            WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                            Background = Ui.Ground,
-                            FontFamily = new System.Windows.Media.FontFamily("Segoe UI"),
-                            Foreground = Ui.Ink,
-                            Content = card
-                        };
-                        try { window.Icon = Ui.Icon("dalribex", 32); } catch (Exception) { }
-                        // Closing the window asks the work to stop; it closes when the work is done.
-                        window.Closing += (_, e) => { if (!finished) { e.Cancel = true; if (button.IsEnabled) stop.Cancel(); } };
-                        // Between reports the bar creeps towards the next one, never reaching it.
-                        var creep = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
-                        creep.Tick += (_, __) => { if (bar.Value < next) bar.Value += (next - bar.Value) * 0.02; };
-                        creep.Start();
-                        window.Show();
-                    }
-                    catch (Exception ex)
-                    {
-                        Log.Error("progress window failed", ex);
-                    }
-                    finally
-                    {
-                        ready.Set();
-                    }
-                    if (window != null)
-                    {
-                        System.Windows.Threading.Dispatcher.Run();
-                    }
+                    var stack = (StackPanel)((Border)window.Content).Child;
+                    // The card's bar runs without end; this one shows how far the work is.
+                    bar = (ProgressBar)stack.Children[2];
+                    bar.IsIndeterminate = false;
+                    bar.Maximum = 1;
+                    button = new Button { Content = "Stop", Height = 38, FontSize = 14, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 18, 0, 0), IsEnabled = false };
+                    Ui.StyleSecondary(button);
+                    button.Click += (_, __) => { stop.Cancel(); button.IsEnabled = false; text.Text = "Stopping at the next safe point."; };
+                    stack.Children.Add(button);
+                    window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
+                    // The status window refuses to close until the work is done; closing it asks
+                    // the work to stop.
+                    window.Closing += (_, e) => { if (e.Cancel && button.IsEnabled) stop.Cancel(); };
+                    // Between reports the bar creeps towards the next one, never reaching it.
+                    var creep = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+                    creep.Tick += (_, __) => { if (bar.Value < next) bar.Value += (next - bar.Value) * 0.02; };
+                    creep.Start();
                 });
-                thread.SetApartmentState(System.Threading.ApartmentState.STA);
-                thread.IsBackground = true;
-                thread.Name = "DalriBex progress";
-                thread.Start();
-                ready.Wait(2000);
             }
 
             // The work is at the first value (0 to 1) and will next report at the second; a line
@@ -370,12 +330,9 @@ namespace Ralmetec.Revit.Import
             public void Report(double at, double nextAt, string line = null)
             {
                 next = Math.Max(at, nextAt);
-                if (dispatcher == null || bar == null) return;
-                dispatcher.BeginInvoke(new Action(() =>
-                {
-                    bar.Value = at;
-                    if (line != null) text.Text = line;
-                }));
+                if (bar == null) return;
+                bar.Dispatcher.BeginInvoke(new Action(() => bar.Value = at));
+                if (line != null) status.Say(line);
             }
 
             // Runs the work on a worker, with Stop offered and handed to it as its cancellation,
@@ -394,8 +351,8 @@ namespace Ralmetec.Revit.Import
             // Whether the Stop button is offered.
             public void CanStop(bool can)
             {
-                if (dispatcher == null || button == null) return;
-                dispatcher.BeginInvoke(new Action(() => button.IsEnabled = can && !stop.IsCancellationRequested));
+                if (button == null) return;
+                button.Dispatcher.BeginInvoke(new Action(() => button.IsEnabled = can && !stop.IsCancellationRequested));
             }
 
             // Ends the work here when Stop was pressed.
@@ -404,18 +361,7 @@ namespace Ralmetec.Revit.Import
                 stop.Token.ThrowIfCancellationRequested();
             }
 
-            public void Dispose()
-            {
-                finished = true;
-                ready.Wait(2000);
-                var d = dispatcher;
-                if (d == null) return;
-                d.BeginInvoke(new Action(() =>
-                {
-                    try { window?.Close(); } catch (Exception) { }
-                    d.InvokeShutdown();
-                }));
-            }
+            public void Dispose() => status.Dispose();
         }
 
         private sealed class BusyWindow : System.Windows.Window
