@@ -27,11 +27,11 @@ namespace Ralmetec.Revit
 
         /// <summary>A name without the characters a file name cannot hold, its spaces single and
         /// trimmed, and no trailing dot.</summary>
-        public static string Clean(string name)
-        {
-            var kept = new string((name ?? "").Where(c => !char.IsControl(c) && Array.IndexOf(notInFileNames, c) < 0).ToArray());
-            return Regex.Replace(kept, @"\s+", " ").Trim().TrimEnd('.', ' ');
-        }
+        public static string Clean(string name) => Without(name, notInFileNames).TrimEnd('.', ' ');
+
+        // The name without control characters and those given, its spaces single and trimmed.
+        static string Without(string name, char[] banned) =>
+            Regex.Replace(new string((name ?? "").Where(c => !char.IsControl(c) && Array.IndexOf(banned, c) < 0).ToArray()), @"\s+", " ").Trim();
 
         /// <summary>Whether Windows takes the name as a file's: not empty, no reserved device name,
         /// no forbidden character, no trailing dot or space.</summary>
@@ -48,7 +48,7 @@ namespace Ralmetec.Revit
             var names = new List<string>();
             foreach (var layer in layers)
             {
-                var clean = Regex.Replace(new string((layer ?? "").Where(c => !char.IsControl(c) && Array.IndexOf(notInParameters, c) < 0).ToArray()), @"\s+", " ").Trim();
+                var clean = Without(layer, notInParameters);
                 if (clean.Length == 0) clean = "Layer";
                 var name = clean;
                 for (int n = 2; !taken.Add(name); n++) name = clean + " " + n;
