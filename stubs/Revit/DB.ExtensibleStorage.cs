@@ -19,7 +19,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private static readonly Dictionary<Guid, Schema> registered = new Dictionary<Guid, Schema>();
         internal readonly Dictionary<string, Field> fields = new Dictionary<string, Field>();
 
-        internal Schema(Guid guid, string name) => GUID = guid;
+        internal Schema(Guid guid) => GUID = guid;
 
         public Guid GUID { get; }
         public Field GetField(string name) => fields.TryGetValue(name, out var f) ? f : null;
@@ -44,11 +44,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     {
         private readonly Guid guid;
         private readonly List<Field> fields = new List<Field>();
-        private string name = "";
 
         public SchemaBuilder(Guid guid) => this.guid = guid;
 
-        public SchemaBuilder SetSchemaName(string value) { name = value; return this; }
+        public SchemaBuilder SetSchemaName(string value) => this;
         public SchemaBuilder SetReadAccessLevel(AccessLevel level) => this;
         public SchemaBuilder SetWriteAccessLevel(AccessLevel level) => this;
 
@@ -60,7 +59,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Schema Finish()
         {
-            var schema = new Schema(guid, name);
+            var schema = new Schema(guid);
             foreach (var f in fields) schema.fields[f.FieldName] = f;
             return Schema.Register(schema);
         }

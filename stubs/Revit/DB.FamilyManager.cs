@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
 {
     public class FamilyParameter
     {
-        internal FamilyParameter(Definition definition, bool instance) => Definition = definition;
+        internal FamilyParameter(Definition definition) => Definition = definition;
         public Definition Definition { get; }
         public Guid GUID => (Definition as ExternalDefinition)?.GUID ?? Guid.Empty;
         public string Formula { get; internal set; }
@@ -52,16 +52,16 @@ namespace Autodesk.Revit.DB
             return CurrentType = type;
         }
 
-        public FamilyParameter AddParameter(ExternalDefinition definition, ForgeTypeId group, bool instance) => Add(definition, instance);
+        public FamilyParameter AddParameter(ExternalDefinition definition, ForgeTypeId group, bool instance) => Add(definition);
 
         public FamilyParameter AddParameter(string name, ForgeTypeId group, ForgeTypeId spec, bool instance) =>
-            Add(new InternalDefinition(name, spec), instance);
+            Add(new InternalDefinition(name, spec));
 
-        private FamilyParameter Add(Definition definition, bool instance)
+        private FamilyParameter Add(Definition definition)
         {
             document.Modified("add a family parameter");
             if (parameters.Any(p => p.Definition.Name == definition.Name)) throw new Exceptions.ArgumentException("A parameter of that name exists.");
-            var parameter = new FamilyParameter(definition, instance);
+            var parameter = new FamilyParameter(definition);
             parameters.Add(parameter);
             return parameter;
         }

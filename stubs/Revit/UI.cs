@@ -33,8 +33,6 @@ namespace Autodesk.Revit.UI
 
     public class UIControlledApplication
     {
-        private readonly List<RibbonPanel> panels = new List<RibbonPanel>();
-
         public ApplicationServices.ControlledApplication ControlledApplication { get; }
         public AddInId ActiveAddInId { get; }
         public IntPtr MainWindowHandle { get; set; }
@@ -42,12 +40,7 @@ namespace Autodesk.Revit.UI
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DialogBoxShowingEventArgs> DialogBoxShowing;
 
-        public RibbonPanel CreateRibbonPanel(string name)
-        {
-            var panel = new RibbonPanel(name);
-            panels.Add(panel);
-            return panel;
-        }
+        public RibbonPanel CreateRibbonPanel(string name) => new RibbonPanel();
     }
 
     public class UIApplication
@@ -58,18 +51,17 @@ namespace Autodesk.Revit.UI
         public UIDocument ActiveUIDocument { get; set; }
         public IntPtr MainWindowHandle { get; set; }
         public event EventHandler<IdlingEventArgs> Idling;
-        internal readonly List<RevitCommandId> posted = new List<RevitCommandId>();
 
         public bool CanPostCommand(RevitCommandId command) => command != null;
-        public void PostCommand(RevitCommandId command) => posted.Add(command);
+        public void PostCommand(RevitCommandId command) { }
     }
 
     public enum PostableCommand { ViewCubeDisplayViewCube, ToggleNavigationBar }
 
     public class RevitCommandId
     {
-        private RevitCommandId(PostableCommand command) { }
-        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId(command);
+        private RevitCommandId() { }
+        public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new RevitCommandId();
     }
 
     public class UIDocument
@@ -175,20 +167,13 @@ namespace Autodesk.Revit.UI
 
     public class RibbonPanel
     {
-        private readonly List<RibbonItem> items = new List<RibbonItem>();
-        internal RibbonPanel(string name) { }
-        public RibbonItem AddItem(RibbonItemData data)
-        {
-            var item = data.Make();
-            items.Add(item);
-            return item;
-        }
+        internal RibbonPanel() { }
+        public RibbonItem AddItem(RibbonItemData data) => data.Make();
     }
 
     public abstract class RibbonItemData
     {
-        protected RibbonItemData(string name) => Name = name;
-        public string Name { get; }
+        protected RibbonItemData(string name) { }
         public string ToolTip { get; set; }
         public string LongDescription { get; set; }
         internal abstract RibbonItem Make();
@@ -196,13 +181,7 @@ namespace Autodesk.Revit.UI
 
     public abstract class ButtonData : RibbonItemData
     {
-        protected ButtonData(string name, string text, string assembly, string className) : base(name)
-        {
-            Text = text;
-            ClassName = className;
-        }
-        public string Text { get; set; }
-        public string ClassName { get; }
+        protected ButtonData(string name, string text, string assembly, string className) : base(name) { }
         public System.Windows.Media.ImageSource LargeImage { get; set; }
         public System.Windows.Media.ImageSource Image { get; set; }
     }
@@ -215,13 +194,12 @@ namespace Autodesk.Revit.UI
 
     public abstract class RibbonItem
     {
-        protected RibbonItem(string name) { }
         public string ToolTip { get; set; }
     }
 
     public class PushButton : RibbonItem
     {
-        internal PushButton(PushButtonData data) : base(data.Name)
+        internal PushButton(PushButtonData data)
         {
             ToolTip = data.ToolTip;
             LargeImage = data.LargeImage;
