@@ -60,6 +60,6 @@ public static class Program
             }
         }
         if (positional.Count != 2) return null;
-        return new ConvertOptions { Input = Path.GetFullPath(positional[0]), OutputDir = positional[1], SearchRoot = searchRoot, Up = up, Unit = unit, MaxTriangles = maxTriangles };
+        return new ConvertOptions { Input = Path.Combine(Environment.CurrentDirectory, positional[0]), OutputDir = positional[1], SearchRoot = searchRoot, Up = up, Unit = unit, MaxTriangles = maxTriangles };
     }
 }

@@ -14,12 +14,13 @@ public class RefusalTests
     }
 
     [Fact]
-    public void AFileThatIsNoModelIsRefusedWithTheUsersMessage()
+    public void AFileThatIsNoModelOrAnEmptyInputIsRefusedWithTheUsersMessage()
     {
         using var f = new Files();
         var (code, error) = Main(f.Write("notes.obj", "this is not a model\u0000\u0001"), f.Out);
         Assert.Equal(2, code);
         Assert.StartsWith("This file could not be read as a 3D model", error);
+        Assert.Equal((2, error), Main("", f.Out));
     }
 
     [Fact]
