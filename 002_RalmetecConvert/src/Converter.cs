@@ -263,6 +263,7 @@ public static partial class Converter
         var usedNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var copied = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         string modelDir = Path.GetDirectoryName(o.Input);
+        string sourceDir = Path.GetDirectoryName(report.Input);
 
         for (int m = 0; m < scene->MNumMaterials; m++)
         {
@@ -321,24 +322,24 @@ public static partial class Converter
                 r.NormalMap = PlaceTexture(scene, normalTexture, modelDir, o.SearchRoot, o.OutputDir, copied, report.Warnings, out _);
 
             // Sibling texture files that correlate with this material, when the
-            // model itself names none.
+            // model itself names none. They sit beside the original file, not the intermediate OBJ.
             string[] keys = scene->MNumMaterials == 1
-                ? [r.Name, Path.GetFileNameWithoutExtension(o.Input)]
+                ? [r.Name, Path.GetFileNameWithoutExtension(report.Input)]
                 : [r.Name];
             if (r.Texture == null)
             {
-                string found = TexturePaths.TextureSet(modelDir, false, keys);
+                string found = TexturePaths.TextureSet(sourceDir, false, keys);
                 if (found != null)
                 {
-                    r.Texture = PlaceTexture(scene, found, modelDir, o.SearchRoot, o.OutputDir, copied, report.Warnings, out _);
+                    r.Texture = PlaceTexture(scene, found, sourceDir, o.SearchRoot, o.OutputDir, copied, report.Warnings, out _);
                     r.TextureSource = "texture set beside the model";
                 }
             }
             if (r.NormalMap == null)
             {
-                string found = TexturePaths.TextureSet(modelDir, true, keys);
+                string found = TexturePaths.TextureSet(sourceDir, true, keys);
                 if (found != null)
-                    r.NormalMap = PlaceTexture(scene, found, modelDir, o.SearchRoot, o.OutputDir, copied, report.Warnings, out _);
+                    r.NormalMap = PlaceTexture(scene, found, sourceDir, o.SearchRoot, o.OutputDir, copied, report.Warnings, out _);
             }
 
             result.Add(info);
