@@ -44,8 +44,9 @@ namespace Autodesk.Revit.DB
         public bool IsFilterApplied(ElementId filter) => filters.Contains(filter);
         public void RemoveFilter(ElementId filter) { Document?.Modified("remove a filter"); filters.Remove(filter); }
         public ICollection<ElementId> GetTemplateParameterIds() => parameters.Select(p => p.Id).ToList();
-        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
-        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) { }
+        private List<ElementId> nonControlled = new List<ElementId>();
+        public ICollection<ElementId> GetNonControlledTemplateParameterIds() => nonControlled.ToList();
+        public void SetNonControlledTemplateParameterIds(ICollection<ElementId> ids) => nonControlled = ids.ToList();
         public void ApplyViewTemplateParameters(View template)
         {
             DisplayStyle = template.DisplayStyle;

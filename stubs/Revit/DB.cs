@@ -438,13 +438,15 @@ namespace Autodesk.Revit.DB
             Element = element;
             Definition = definition;
             BuiltIn = builtIn;
+            // A built-in parameter's id is its number, as Revit gives it.
+            Id = builtIn == BuiltInParameter.INVALID ? Element.NewId() : new ElementId(builtIn);
             StorageType = StorageOf(definition.DataType);
         }
 
         internal BuiltInParameter BuiltIn { get; }
         public Element Element { get; }
         public Definition Definition { get; }
-        public ElementId Id { get; } = Element.NewId();
+        public ElementId Id { get; }
         public StorageType StorageType { get; set; }
         public bool IsReadOnly { get; set; }
         public bool IsShared { get; set; }

@@ -43,6 +43,12 @@ public class LiveViewTests
         // A second turn on keeps the first memory, not Live View's own settings.
         Call<object>("TurnOn", view);
         Assert.Equal((int)DisplayStyle.HLR, view.GetEntity(Call<Autodesk.Revit.DB.ExtensibleStorage.Schema>("Memory")).Get<int>("Style"));
+        // The view's own settings, kept to put back, leave its crop to it and hold its graphics.
+        var graphics = view.get_Parameter(BuiltInParameter.VIS_GRAPHICS_MODEL).Id;
+        var crop = view.get_Parameter(BuiltInParameter.VIEWER_VOLUME_OF_INTEREST_CROP).Id;
+        var keep = view.CreateViewTemplate();
+        LiveLook.Limit(keep);
+        Assert.Equal((true, false), (keep.GetNonControlledTemplateParameterIds().Contains(crop), keep.GetNonControlledTemplateParameterIds().Contains(graphics)));
     }
 
     [Fact]

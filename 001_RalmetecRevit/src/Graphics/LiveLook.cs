@@ -58,8 +58,8 @@ namespace Ralmetec.Revit.Graphics
             var keep = view.CreateViewTemplate();
             // Settle and Restore find the kept settings by this name, one per view id.
             keep.Name = KeepName + view.Id;
-            // Limit marks every parameter outside Rows non-controlled, so keep governs only the
-            // Rows and Restore puts back only those.
+            // Limit leaves the Rows non-controlled, so keep governs everything else and Restore puts
+            // back the view's graphics without touching its crop or section box.
             Limit(keep);
             // Both callers check that the look exists first, so template is never null here. keep
             // must be made before this line so it holds the view's own settings.
@@ -124,9 +124,10 @@ namespace Ralmetec.Revit.Graphics
         private static View Find(Document doc, string name) =>
             new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(v => v.IsTemplate && v.Name == name);
 
-        /// <summary>Leaves the fixed rows uncontrolled in the given template.</summary>
+        /// <summary>Leaves the fixed rows, and the Live View switch, uncontrolled in the given template.</summary>
         internal static void Limit(View template) =>
-            template.SetNonControlledTemplateParameterIds(template.GetTemplateParameterIds().Where(p => !Rows.Contains(p.Value)).ToList());
+            template.SetNonControlledTemplateParameterIds(template.GetTemplateParameterIds()
+                .Where(p => Rows.Contains(p.Value) || p == SharedParameterElement.Lookup(template.Document, LiveViewSwitch.Id)?.Id).ToList());
 
         /// <summary>Names the template that keeps a view's own settings until Live View switches off.</summary>
         private const string KeepName = "DalriBex Live View keep ";
