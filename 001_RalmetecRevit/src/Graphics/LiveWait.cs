@@ -44,6 +44,7 @@ namespace Ralmetec.Revit.Graphics
         [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr h, out RECT r);
         [DllImport("user32.dll")] private static extern IntPtr GetAncestor(IntPtr h, int flags);
         [DllImport("user32.dll")] private static extern IntPtr WindowFromPoint(POINT p);
+        [DllImport("user32.dll")] private static extern bool IsChild(IntPtr parent, IntPtr h);
         [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(IntPtr h, out uint process);
         [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr h);
         [DllImport("user32.dll")] private static extern IntPtr GetDC(IntPtr h);
@@ -127,6 +128,11 @@ namespace Ralmetec.Revit.Graphics
                     // A view whose canvas cannot be found stays live and is not recorded, so a
                     // later change tries it again.
                     if (onScreen == IntPtr.Zero) continue;
+                    // A canvas behind another tab of its pane is not what shows at its spot: covering
+                    // it would lay the picture over the view in front, which no frame check undoes.
+                    GetWindowRect(onScreen, out var spot);
+                    var atSpot = WindowFromPoint(new POINT { X = (spot.Left + spot.Right) / 2, Y = (spot.Top + spot.Bottom) / 2 });
+                    if (atSpot != onScreen && !IsChild(onScreen, atSpot)) continue;
                     waiting[open.Id] = new Still(open.Id, onScreen);
                     Log.Info("live view: a view waits while another is worked in");
                 }

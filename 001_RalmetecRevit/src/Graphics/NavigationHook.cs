@@ -66,6 +66,8 @@ internal sealed class NavigationHook
     volatile bool glides;
 
     readonly HashSet<uint> held = [];
+    // Keys whose down went on to Revit, until they go up.
+    readonly HashSet<uint> passed = [];
     readonly Stopwatch clock = Stopwatch.StartNew();
     /// <summary>
     /// Half of MinValue reads as "long ago" without overflow when subtracted from the elapsed time.
@@ -557,6 +559,7 @@ internal sealed class NavigationHook
         if (up)
         {
             // The release still passes on; Revit's thread hook swallows it when taken.
+            passed.Remove(vk);
             if (held.Remove(vk))
             {
                 PublishHeld();
@@ -572,12 +575,16 @@ internal sealed class NavigationHook
         if (held.Contains(vk))
             return (nint)1;
 
-        var ours = KeysAreOurs(vk, flags);
+        // A hold whose down Revit saw stays Revit's, so its autorepeat cannot claim it midway.
+        var ours = !passed.Contains(vk) && KeysAreOurs(vk, flags);
 
         // Taken for the whole hold or not at all, so a release always answers the same way.
         taken[(int)vk] = ours;
         if (!ours)
+        {
+            passed.Add(vk);
             return CallNextHookEx(keyHook, code, wParam, lParam);
+        }
 
         held.Add(vk);
         if (vk == Space) Interlocked.Exchange(ref spaces, 1);
