@@ -19,8 +19,9 @@ namespace Ralmetec.Revit.Import
             using (var cancel = new CancellationTokenSource())
             {
                 var task = Task.Run(() => work(cancel.Token));
-                // Work that finishes within 400 ms never shows a window at all.
-                if (!task.Wait(TimeSpan.FromMilliseconds(400)))
+                // Work that finishes within 400 ms never shows a window at all. The wait handle
+                // does not throw, so a quick failure or cancellation comes out of GetResult below as itself.
+                if (!((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeSpan.FromMilliseconds(400)))
                 {
                     var window = new BusyWindow(title, line, cancel);
                     // The window is finished however the task ends, whether by result, fault or

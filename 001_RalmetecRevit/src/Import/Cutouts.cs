@@ -102,7 +102,10 @@ namespace Ralmetec.Revit.Import
             {
                 PixelFormats.Bgra32, PixelFormats.Pbgra32,
                 PixelFormats.Rgba64, PixelFormats.Prgba64,
-                PixelFormats.Rgba128Float, PixelFormats.Prgba128Float
+                PixelFormats.Rgba128Float, PixelFormats.Prgba128Float,
+                // A palette may hold see-through entries; an opaque one gives no see-through pixel
+                // and so no mask.
+                PixelFormats.Indexed1, PixelFormats.Indexed2, PixelFormats.Indexed4, PixelFormats.Indexed8
             }.Contains(format);
         }
     }

@@ -94,10 +94,10 @@ namespace Ralmetec.Revit.Import
                         using (var t = new Transaction(doc, "Resize " + plain))
                         {
                             t.Start();
-                            // The height is written into the layer data of every rebuilt family,
+                            // The height is written into each rebuilt family's own layer data,
                             // so a later resize measures against this height.
-                            layers.Height = height;
-                            layers.Write(built);
+                            f.layers.Height = height;
+                            f.layers.Write(built);
                             foreach (var id in built.GetFamilySymbolIds())
                             {
                                 var t2 = doc.GetElement(id).LookupParameter("Height");
