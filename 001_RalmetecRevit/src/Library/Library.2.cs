@@ -383,11 +383,14 @@ namespace Ralmetec.Revit.Library
             }
             finally
             {
-                foreach (var placeholder in placeholders) target.Children.Remove(placeholder);
+                // Each placeholder's endless pulse is stopped with it, or its clock ticks on.
+                foreach (var placeholder in placeholders) { target.Children.Remove(placeholder); ((Border)placeholder).Child.BeginAnimation(OpacityProperty, null); }
                 // A premium pass that failed or was cancelled before any card landed must not
                 // leave the heading showing over an empty section.
                 if (premium && premiumGrid.Children.Count == 0) premiumPart.Visibility = Visibility.Collapsed;
-                loading = false;
+                // A request cancelled by a newer search leaves the flag to that search, which is
+                // still loading.
+                if (!cancel.IsCancellationRequested) loading = false;
             }
         }
 
