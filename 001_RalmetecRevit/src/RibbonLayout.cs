@@ -143,7 +143,7 @@ static class RibbonLayout
             if (node.GetType().Name == "PanelView") break;
             node = VisualTreeHelper.GetParent(node);
         }
-        return node as FrameworkElement;
+        return node?.GetType().Name == "PanelView" ? node as FrameworkElement : null;
     }
 
     // The buttons are tightened to 50 px with larger icons, the check box is scaled

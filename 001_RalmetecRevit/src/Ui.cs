@@ -78,6 +78,7 @@ static class Ui
         tree.SetValue(Border.PaddingProperty, new Thickness(18, 0, 18, 0));
 
         var content = new FrameworkElementFactory(typeof(ContentPresenter));
+        content.Name = "text";
         content.SetValue(ContentPresenter.HorizontalAlignmentProperty, HorizontalAlignment.Center);
         content.SetValue(ContentPresenter.VerticalAlignmentProperty, VerticalAlignment.Center);
         tree.AppendChild(content);
@@ -93,13 +94,13 @@ static class Ui
         var disabled = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
         disabled.Setters.Add(new Setter(Border.BackgroundProperty, Line, "face"));
         disabled.Setters.Add(new Setter(Border.BorderBrushProperty, Line, "face"));
-        // Foreground is set on the Button itself, and the ContentPresenter inherits it.
-        disabled.Setters.Add(new Setter(Control.ForegroundProperty, Muted));
+        // The Button's own Foreground is a local value that a trigger cannot outrank, so the
+        // muted text is set on the ContentPresenter, over what it inherits.
+        disabled.Setters.Add(new Setter(System.Windows.Documents.TextElement.ForegroundProperty, Muted, "text"));
         template.Triggers.Add(disabled);
 
         button.Template = template;
-        // Ink is set as a local value here, and a local value outranks template trigger setters.
-        // The disabled trigger's Muted foreground may therefore not take effect.
+        // Ink is set as a local value here; the disabled trigger mutes the presenter below it.
         button.Foreground = Ink;
         button.Cursor = Cursors.Hand;
     }
