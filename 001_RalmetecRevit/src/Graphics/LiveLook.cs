@@ -125,9 +125,11 @@ namespace Ralmetec.Revit.Graphics
             new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(v => v.IsTemplate && v.Name == name);
 
         /// <summary>Leaves the fixed rows, and the Live View switch, uncontrolled in the given template.</summary>
-        internal static void Limit(View template) =>
-            template.SetNonControlledTemplateParameterIds(template.GetTemplateParameterIds()
-                .Where(p => Rows.Contains(p.Value) || p == SharedParameterElement.Lookup(template.Document, LiveViewSwitch.Id)?.Id).ToList());
+        internal static void Limit(View template)
+        {
+            var own = SharedParameterElement.Lookup(template.Document, LiveViewSwitch.Id)?.Id;
+            template.SetNonControlledTemplateParameterIds(template.GetTemplateParameterIds().Where(p => Rows.Contains(p.Value) || p == own).ToList());
+        }
 
         /// <summary>Names the template that keeps a view's own settings until Live View switches off.</summary>
         private const string KeepName = "DalriBex Live View keep ";
