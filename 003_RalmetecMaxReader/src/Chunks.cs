@@ -13,7 +13,7 @@ namespace Ralmetec.MaxReader;
 /// </summary>
 internal sealed class Chunk
 {
-    public ushort Types;
+    public ushort Type;
     public ChunkKind Kind;
 
     public byte[] Buf = null!;
@@ -32,10 +32,10 @@ internal sealed class Chunk
     public Chunk[] Children = NoChildren;
     public static readonly Chunk[] NoChildren = [];
 
-    public Chunk? GetFirst(int types)
+    public Chunk? GetFirst(int type)
     {
         foreach (var c in Children)
-            if (c.Types == types) return c;
+            if (c.Type == type) return c;
         return null;
     }
 
@@ -72,21 +72,21 @@ internal sealed class Chunk
             {
                 case ChunkKind.Container: return DataKind.ParentBytes;
                 case ChunkKind.ClassId:
-                    if (Types == 0x2042) return DataKind.Str;
-                    if (Types == 0x2060)
+                    if (Type == 0x2042) return DataKind.Str;
+                    if (Type == 0x2060)
                         return Len >= 16 ? DataKind.ClsTuple : DataKind.Bytes;
                     return DataKind.HexStr; // the str fallback
                 case ChunkKind.Directory:
-                    if (Types is 0x2037 or 0x2039) return DataKind.Str;
+                    if (Type is 0x2037 or 0x2039) return DataKind.Str;
                     return DataKind.ParentBytes;
             }
 
-            if (IsName(Types)) return DataKind.Str;
-            if (IsLink(Types)) return Len == 4 ? DataKind.U32 : DataKind.Bytes;
-            if (IsRefs(Types)) return Len % 4 == 0 ? DataKind.U32 : DataKind.Bytes;
-            if (IsShort(Types)) return Len % 2 == 0 ? DataKind.U16 : DataKind.Bytes;
-            if (IsArray(Types)) return Len % 4 == 0 ? DataKind.F32 : DataKind.Bytes;
-            if (Types == 0x2510)
+            if (IsName(Type)) return DataKind.Str;
+            if (IsLink(Type)) return Len == 4 ? DataKind.U32 : DataKind.Bytes;
+            if (IsRefs(Type)) return Len % 4 == 0 ? DataKind.U32 : DataKind.Bytes;
+            if (IsShort(Type)) return Len % 2 == 0 ? DataKind.U16 : DataKind.Bytes;
+            if (IsArray(Type)) return Len % 4 == 0 ? DataKind.F32 : DataKind.Bytes;
+            if (Type == 0x2510)
                 return Len % 4 == 0 && Len >= 4 ? DataKind.F2510 : DataKind.Bytes;
             return DataKind.Bytes;
         }
@@ -137,7 +137,7 @@ internal static class ChunkReader
                 {
                     var one = new Chunk
                     {
-                        Types = (ushort)magic,
+                        Type = magic,
                         Kind = ChunkKind.ByteArray,
                         Buf = data, Off = 0, Len = data.Length,
                         POff = 0, PLen = data.Length,
@@ -191,7 +191,7 @@ internal static class ChunkReader
             if (left < 6) { Truncated++; return; }
 
             int at = off + (int)pos;
-            ushort types = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(at));
+            ushort type = BinaryPrimitives.ReadUInt16LittleEndian(buf.AsSpan(at));
 
             // A negative value sets the top bit and marks a container; the 31 bits below it are
             // the size, which includes the header.
@@ -221,7 +221,7 @@ internal static class ChunkReader
 
             var ch = new Chunk
             {
-                Types = types,
+                Type = type,
                 Buf = buf, Off = off + (int)(pos + clEnd), Len = (int)(end - clEnd),
                 POff = off, PLen = len,
             };

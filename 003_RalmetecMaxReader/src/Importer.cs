@@ -10,17 +10,17 @@ namespace Ralmetec.MaxReader;
 internal static class Importer
 {
     private const ulong NODE = 0x0001, PRS = 0x2005, EULER_XYZ = 0x2012, BOX = 0x10, SPHERE = 0x11, CYLINDER = 0x12, TORUS = 0x20;
-    private static readonly HashSet<ulong> MeshHolders = [MaxScene.EDIT_MESH, 0x10, 0x11, 0x12, 0x16, 0x19, MaxScene.BOOLEAN];
+    private static readonly HashSet<ulong> MeshHolders = [MaxScene.EDIT_MESH, BOX, SPHERE, CYLINDER, 0x16, 0x19, MaxScene.BOOLEAN];
 
     /// <summary>Reads the scene in the file and gives back its mesh objects.</summary>
-    public static List<BObj> Read(byte[] file, Summary summary)
+    public static List<SceneObject> Read(byte[] file, Summary summary)
     {
-        BScene.Clear();
+        ImportedScene.Clear();
         Materials.Produced.Clear();
         MaxScene.Load(MaxScene.ReadStreams(new OleFile(file)));
         try
         {
-            var made = new Dictionary<Chunk, BObj>(ReferenceEqualityComparer.Instance);
+            var made = new Dictionary<Chunk, SceneObject>(ReferenceEqualityComparer.Instance);
             foreach (var node in MaxScene.SceneRoot!.Children)
             {
                 if (MaxScene.GetGuid(node) != NODE || MaxScene.GetSuperId(node) != 1) continue;
@@ -32,13 +32,13 @@ internal static class Importer
             }
             foreach (var (node, obj) in made)
                 if (MaxScene.GetNodeParent(node) is { } parent && made.TryGetValue(parent, out var p)) obj.Parent = p;
-            summary.Objects = BScene.Objects.Count;
-            return [.. BScene.Objects.Where(o => o.Mesh != null)];
+            summary.Objects = ImportedScene.Objects.Count;
+            return [.. ImportedScene.Objects.Where(o => o.Mesh != null)];
         }
         finally { MaxScene.Release(); }
     }
 
-    private static BObj? Node(Chunk node, Summary summary)
+    private static SceneObject? Node(Chunk node, Summary summary)
     {
         var refs = Materials.References(node);
         Chunk? prs = Ref(refs, 0), mat = Ref(refs, 3);
@@ -46,7 +46,7 @@ internal static class Importer
         string name = MaxScene.GetNodeName(node);
         ulong uid = obj == null ? 0 : MaxScene.GetGuid(obj);
 
-        BObj made;
+        SceneObject made;
         if (obj == null || MaxScene.Skippable.ContainsKey(uid))
         {
             if (obj != null && !summary.Skipped.Contains(MaxScene.Skippable[uid])) summary.Skipped.Add(MaxScene.Skippable[uid]);
@@ -58,7 +58,7 @@ internal static class Importer
             made = Mesh(name, EditablePoly(poly), mat, prs);
         else
         {
-            List<BObj>? primitive = uid switch
+            List<SceneObject>? primitive = uid switch
             {
                 BOX => Primitives.CreateBox(node, obj, mat, prs),
                 SPHERE => Primitives.CreateSphere(node, obj, mat, prs),
@@ -89,19 +89,19 @@ internal static class Importer
         return obj;
     }
 
-    private static BObj Empty(string name, string display, Chunk? prs)
+    private static SceneObject Empty(string name, string display, Chunk? prs)
     {
-        var obj = BScene.Add(name, null);
+        var obj = ImportedScene.Add(name, null);
         obj.EmptyDisplay = display;
-        BScene.SetWorld(obj, CreateMatrix(prs));
+        ImportedScene.SetWorld(obj, CreateMatrix(prs));
         return obj;
     }
 
-    private static BObj Mesh(string name, MeshData mesh, Chunk? mat, Chunk? prs)
+    private static SceneObject Mesh(string name, MeshData mesh, Chunk? mat, Chunk? prs)
     {
-        var obj = BScene.Add(name, mesh);
+        var obj = ImportedScene.Add(name, mesh);
         Materials.AdjustMaterial(obj, mat);
-        BScene.SetWorld(obj, CreateMatrix(prs) * obj.World);
+        ImportedScene.SetWorld(obj, CreateMatrix(prs) * obj.World);
         return obj;
     }
 
@@ -190,7 +190,7 @@ internal static class Importer
         foreach (var c in data.Children)
         {
             var d = c.Own;
-            switch (c.Types)
+            switch (c.Type)
             {
                 case 0x0914: m.Verts = Floats(d, Count(d, 12) * 3); break;
                 case 0x0912:
@@ -205,7 +205,7 @@ internal static class Importer
                 case 0x2394 when !class19:
                 case 0x0916 when class19:
                     m.Maps.Add(channel);
-                    m.Cords.Add(Floats(d, Count(d, 12) * 3));
+                    m.Coords.Add(Floats(d, Count(d, 12) * 3));
                     break;
                 case 0x2396 when !class19:
                 case 0x0918 when class19:
@@ -227,7 +227,7 @@ internal static class Importer
         foreach (var c in data.Children)
         {
             var d = c.Own;
-            switch (c.Types)
+            switch (c.Type)
             {
                 case 0x0100:
                     int n = Count(d, 16);
@@ -246,7 +246,7 @@ internal static class Importer
                 case 0x0124 when d.Length >= 4: channel = BinaryPrimitives.ReadUInt32LittleEndian(d); break;
                 case 0x0128:
                     m.Maps.Add(channel);
-                    m.Cords.Add(Floats(d, Count(d, 12) * 3));
+                    m.Coords.Add(Floats(d, Count(d, 12) * 3));
                     break;
                 case 0x012B:
                     var uv = new IndexLists();
@@ -311,9 +311,9 @@ internal static class Importer
         int nv = m.Verts.Length / 3;
         int channel = m.Maps.IndexOf(1);
         if (channel < 0) channel = 0;
-        float[]? cords = channel < m.Cords.Count ? m.Cords[channel] : null;
+        float[]? coords = channel < m.Coords.Count ? m.Coords[channel] : null;
         IndexLists? uvFaces = channel < m.UvIds.Count ? m.UvIds[channel] : null;
-        bool uv = cords != null && uvFaces != null;
+        bool uv = coords != null && uvFaces != null;
 
         var start = new List<int> { 0 };
         var corners = new List<int>();
@@ -329,15 +329,15 @@ internal static class Importer
             if (!uv) continue;
             if (f >= uvFaces!.Count) { uv = false; continue; }
             var (u0, u1) = Span(uvFaces, f);
-            if (u1 - u0 != to - from || Enumerable.Range(u0, u1 - u0).Any(i => (uint)uvFaces.Idx.A[i] >= (uint)(cords!.Length / 3))) { uv = false; continue; }
+            if (u1 - u0 != to - from || Enumerable.Range(u0, u1 - u0).Any(i => (uint)uvFaces.Idx.A[i] >= (uint)(coords!.Length / 3))) { uv = false; continue; }
             for (int i = u0; i < u1; i++) cornerUv.Add(uvFaces.Idx.A[i]);
         }
 
         var mesh = new MeshData { Positions = m.Verts, FaceStart = [.. start], Corners = [.. corners], FaceMat = [.. mats] };
         if (uv)
         {
-            mesh.Uv = new float[cords!.Length / 3 * 2];
-            for (int i = 0; i < cords.Length / 3; i++) { mesh.Uv[2 * i] = cords[3 * i]; mesh.Uv[2 * i + 1] = cords[3 * i + 1]; }
+            mesh.Uv = new float[coords!.Length / 3 * 2];
+            for (int i = 0; i < coords.Length / 3; i++) { mesh.Uv[2 * i] = coords[3 * i]; mesh.Uv[2 * i + 1] = coords[3 * i + 1]; }
             mesh.CornerUv = [.. cornerUv];
         }
         return mesh;

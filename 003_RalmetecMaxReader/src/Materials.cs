@@ -11,9 +11,9 @@ internal static class Materials
     private const ulong STANDARD = 0x0002, MULTI = 0x0200, BITMAP = 0x0240;
 
     /// <summary>The materials made so far, by the chunk they were made from.</summary>
-    public static readonly Dictionary<Chunk, BMaterial> Produced = new(ReferenceEqualityComparer.Instance);
+    public static readonly Dictionary<Chunk, SceneMaterial> Produced = new(ReferenceEqualityComparer.Instance);
 
-    public static void AdjustMaterial(BObj obj, Chunk? mat)
+    public static void AdjustMaterial(SceneObject obj, Chunk? mat)
     {
         if (mat == null) return;
         if (MaxScene.GetGuid(mat) == MULTI)
@@ -46,10 +46,10 @@ internal static class Materials
         }
     }
 
-    private static BMaterial Make(Chunk mat, string fallbackName)
+    private static SceneMaterial Make(Chunk mat, string fallbackName)
     {
         if (Produced.TryGetValue(mat, out var made)) return made;
-        var m = new BMaterial { Name = OwnName(mat) ?? fallbackName };
+        var m = new SceneMaterial { Name = OwnName(mat) ?? fallbackName };
         Produced[mat] = m;
         try
         {
@@ -102,7 +102,7 @@ internal static class Materials
 
     private static Chunk? At(List<Chunk?> refs, int i) => i < refs.Count ? refs[i] : null;
 
-    private static bool IsParam(Chunk c) => c.Types is 0x000E or 0x100E && c.Len >= 6;
+    private static bool IsParam(Chunk c) => c.Type is 0x000E or 0x100E && c.Len >= 6;
 
     /// <summary>A ParamBlock2's parameter by its id, the data's first u16.</summary>
     private static Chunk? Param(Chunk? block, int id) =>
@@ -135,8 +135,8 @@ internal static class Materials
         if (block == null) return null;
         foreach (var c in Descendants(block))
         {
-            if (c.Types == 0x1230 && MaxScene.NameOf(c) is { Length: > 0 } file) return Py.PathName(file);
-            if (c.Types == 0x0002 && !c.IsContainer && c.Len == 16)
+            if (c.Type == 0x1230 && MaxScene.NameOf(c) is { Length: > 0 } file) return Py.PathName(file);
+            if (c.Type == 0x0002 && !c.IsContainer && c.Len == 16)
             {
                 try { return Py.PathName(MaxScene.GetMetadata(BinaryPrimitives.ReadUInt32LittleEndian(c.Own))); }
                 catch (PyError) { return null; }

@@ -23,7 +23,7 @@ internal sealed class RefDict
 /// </summary>
 internal static class MaxScene
 {
-    // Chunks referenced by touched code paths
+    // Class ids the reader looks for
     public const ulong FLOAT_POINT = 8210367000183505639UL;
     public const ulong MATRIX_POS = 18441716600035835394UL;
     public const ulong MATRIX_ROT = 4219944762309351699UL;
@@ -160,10 +160,10 @@ internal static class MaxScene
     }
 
     public static Chunk? GetClass(Chunk? chunk) =>
-        chunk != null && (int)chunk.Types < ClsDir.Count ? ClsDir[(int)chunk.Types] : null;
+        chunk != null && chunk.Type < ClsDir.Count ? ClsDir[chunk.Type] : null;
 
     public static ulong GetGuid(Chunk? chunk) =>
-        GetClass(chunk)?.GetFirst(0x2060) is { } hdr ? Py.ItemU64(hdr, 1) : (chunk != null ? chunk.Types : 0UL);
+        GetClass(chunk)?.GetFirst(0x2060) is { } hdr ? Py.ItemU64(hdr, 1) : (chunk != null ? chunk.Type : 0UL);
 
     public static ulong GetSuperId(Chunk? chunk) =>
         GetClass(chunk)?.GetFirst(0x2060) is { } hdr ? Py.ItemU64(hdr, 2) : 0UL;
@@ -181,7 +181,7 @@ internal static class MaxScene
     public static string GetClsName(Chunk? chunk)
     {
         if (chunk == null) throw new PyError("AttributeError: 'NoneType' object has no attribute 'types'");
-        return GetClass(chunk)?.GetFirst(0x2042) is { } cn ? "'" + Py.Str(cn) + "'" : chunk.Types.ToString("X4");
+        return GetClass(chunk)?.GetFirst(0x2042) is { } cn ? "'" + Py.Str(cn) + "'" : chunk.Type.ToString("X4");
     }
 
     private static List<Chunk?> NodesFrom(Chunk refs)
@@ -229,7 +229,7 @@ internal static class MaxScene
     {
         if (MetaData == null || MetaData.Count == 0) return null;
         var m = MetaData[0].Meta;
-        if (m == null) return Py.Truthy(MetaData[0]) ? throw new PyError("AttributeError: metadata has no attribute 'get'") : (object)Py.NonStrFalsy;
+        if (m == null) return Py.Truthy(MetaData[0]) ? throw new PyError("AttributeError: metadata has no attribute 'get'") : Py.NonStrFalsy;
         if (m.Count == 0) return Py.NonStrFalsy;
         // Direct key hit first; otherwise each group's third entry is compared as an alternative
         // id.

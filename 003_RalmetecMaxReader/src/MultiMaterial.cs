@@ -16,7 +16,7 @@ internal sealed class MultiMaterial
     private static int _nested;
     private sealed class Slot
     {
-        public BMaterial? Material;
+        public SceneMaterial? Material;
         public MultiMaterial? Nested;
         public string? OwnName;
     }
@@ -27,7 +27,7 @@ internal sealed class MultiMaterial
 
     /// <summary>Build the id→material map. <paramref name="mat"/> is the raw Multi_Sub_Obj chunk
     /// (style 0 refs carry a PBLOCK2 of ids first). Reference read errors are swallowed.</summary>
-    public static MultiMaterial Build(Chunk mat, Dictionary<Chunk, BMaterial> produced, string baseName, int depth)
+    public static MultiMaterial Build(Chunk mat, Dictionary<Chunk, SceneMaterial> produced, string baseName, int depth)
     {
         // The nested counter is static, so it restarts only at the top-level call; recursive calls
         // pass depth ≥ 1 and share the count.
@@ -102,7 +102,7 @@ internal sealed class MultiMaterial
         if (pblock == null) return null;
         foreach (var ch in pblock.Children)
         {
-            if (ch.Types is not (0x000E or 0x100E)
+            if (ch.Type is not (0x000E or 0x100E)
                 || ch.DataKind != DataKind.Code) continue;
             var d = ch.Own;
             // 19-byte header, item count at offset 15, then 5 bytes per id
@@ -129,9 +129,9 @@ internal sealed class MultiMaterial
         return -1;
     }
 
-    /// <summary>Submaterial id → BMaterial (exact id, then modulo; unresolved/empty slots → neutral
+    /// <summary>Submaterial id → SceneMaterial (exact id, then modulo; unresolved/empty slots → neutral
     /// placeholder).</summary>
-    public BMaterial Resolve(int id)
+    public SceneMaterial Resolve(int id)
     {
         int index = Find(id);
         if (index < 0 && _ids.Length != 0)
@@ -147,6 +147,6 @@ internal sealed class MultiMaterial
         if (slot?.Material != null)
             return slot.Material;
         // The placeholder name is 1-based, so id 0 in material "Body" becomes "Body_1".
-        return BScene.NeutralMaterial(slot?.OwnName ?? $"{_baseName}_{id + 1}");
+        return ImportedScene.NeutralMaterial(slot?.OwnName ?? $"{_baseName}_{id + 1}");
     }
 }

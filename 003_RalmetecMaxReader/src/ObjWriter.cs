@@ -8,7 +8,7 @@ internal static class ObjWriter
     private sealed class MtlEntry
     {
         public string Name = "";
-        public BMaterial? Source;          // null for the neutral placeholder
+        public SceneMaterial? Source;          // null for the neutral placeholder
     }
 
     /// <summary>Sanitise a name for OBJ/MTL identifiers: whitespace and control characters become
@@ -21,22 +21,22 @@ internal static class ObjWriter
         return sb.Length > 0 ? sb.ToString() : "_";
     }
 
-    public static void Write(string objPath, List<BObj> meshes, Summary summary)
+    public static void Write(string objPath, List<SceneObject> meshes, Summary summary)
     {
         string objFull = Path.GetFullPath(objPath);
         string mtlFull = Path.ChangeExtension(objFull, ".mtl");
         string mtlName = Path.GetFileName(mtlFull);
 
-        // ---- 1. create the MTL entries -----------------------------------------------------
+        // ---- the MTL entries --------------------------------------------------------
         // Distinct materials keep their OWN name; a scene sharing one material across many meshes
         // still yields one MTL entry.
         var entries = new List<MtlEntry>();
-        var byMaterial = new Dictionary<BMaterial, MtlEntry>(ReferenceEqualityComparer.Instance);
+        var byMaterial = new Dictionary<SceneMaterial, MtlEntry>(ReferenceEqualityComparer.Instance);
         var usedNames = new HashSet<string>(StringComparer.Ordinal);
 
-        MtlEntry Entry(BMaterial? source, string name)
+        MtlEntry Entry(SceneMaterial? source, string name)
         {
-            // Materials are keyed by reference, so one shared BMaterial gives one MTL entry
+            // Materials are keyed by reference, so one shared SceneMaterial gives one MTL entry
             // whatever its name.
             if (source != null && byMaterial.TryGetValue(source, out var existing)) return existing;
             // two materials sharing a name must not merge into one MTL newmtl block —
@@ -115,7 +115,7 @@ internal static class ObjWriter
                 }
 
                 // ---- vertices -- object-local positions, pivot baked in ---------
-                Mat4 objWorld = BScene.Evaluated(mesh);          // world
+                Mat4 objWorld = ImportedScene.Evaluated(mesh);          // world
                 var pivot = mesh.Pivot ?? Mat4.Identity();
                 int nv = m.Positions.Length / 3;
                 double[] objLocal = new double[nv * 3];               // local space, pivot-corrected
@@ -220,7 +220,7 @@ internal static class ObjWriter
             }
         }
 
-        // ---- 2. MTL -------------------------------------------------------------------------
+        // ---- the MTL file -------------------------------------------------------------------------
         using var mo = new Utf8Out(mtlFull);
 
         mo.Text("# Ralmetec.MaxReader (port of io_scene_max 1.9.2)\n");

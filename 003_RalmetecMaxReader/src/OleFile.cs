@@ -29,7 +29,7 @@ internal sealed class OleFile
 			&& file.AsSpan(0, Magic.Length).SequenceEqual(Magic);
 		}
 
-	private readonly byte[] _fp;
+	private readonly byte[] _file;
 	private readonly int _sectorSize;
 	private readonly int _miniSectorSize;
 	private readonly uint _firstMiniFatSector;
@@ -46,7 +46,7 @@ internal sealed class OleFile
 
 	public OleFile(byte[] file)
 		{
-		_fp = file;
+		_file = file;
 		if(file.Length < 512) throw new InvalidDataException("file is too small for an OLE2 header");
 
 		ReadOnlySpan<byte> header = new(file, 0, 512);
@@ -104,7 +104,7 @@ internal sealed class OleFile
 		_fat = [.. fat];
 
 		// The directory has no recorded size, so its whole chain is read.
-		_directory = ReadChain(_fp, _sectorSize, _sectorSize, _fat, firstDirectorySector, UnknownSize);
+		_directory = ReadChain(_file, _sectorSize, _sectorSize, _fat, firstDirectorySector, UnknownSize);
 		// Each directory entry is 128 bytes; a trailing partial entry is ignored.
 		_entries = new OleEntry[_directory.Length / 128];
 		if(_entries.Length == 0) throw new InvalidDataException("empty OLE2 directory");
@@ -117,9 +117,9 @@ internal sealed class OleFile
 		// Sector 0 follows the header, which fills the first sector-sized block.
 		long offset = _sectorSize * ((long)sect + 1);
 		// A sector past the end of the file reads as empty rather than failing.
-		if(offset >= _fp.Length) return default;
-		return new ReadOnlySpan<byte>(_fp, (int)offset,
-			(int)Math.Min(_sectorSize, _fp.Length - offset));
+		if(offset >= _file.Length) return default;
+		return new ReadOnlySpan<byte>(_file, (int)offset,
+			(int)Math.Min(_sectorSize, _file.Length - offset));
 		}
 
 	private void LoadFatSect(List<uint> fat, ReadOnlySpan<byte> sect, long limit)
@@ -181,7 +181,7 @@ internal sealed class OleFile
 		// The root entry's size is the size of the mini stream, so one MiniFAT entry is needed per
 		// mini sector of it.
 		long numMiniFatEntries = (Root.Size + _miniSectorSize - 1) / _miniSectorSize;
-		byte[] data = ReadChain(_fp, _sectorSize, _sectorSize, _fat, _firstMiniFatSector, chainLength);
+		byte[] data = ReadChain(_file, _sectorSize, _sectorSize, _fat, _firstMiniFatSector, chainLength);
 		if(data.Length % 4 != 0) throw new InvalidDataException("truncated MiniFAT");
 		int count = (int)Math.Min(data.Length / 4, Math.Max(0, numMiniFatEntries));
 		_minifat = new uint[count];
@@ -260,11 +260,11 @@ internal sealed class OleFile
 			if(_ministream == null)
 				{
 				LoadMiniFat();
-				_ministream = ReadChain(_fp, _sectorSize, _sectorSize, _fat, Root.IsectStart, Root.Size);
+				_ministream = ReadChain(_file, _sectorSize, _sectorSize, _fat, Root.IsectStart, Root.Size);
 				}
 			return ReadChain(_ministream, 0, _miniSectorSize, _minifat!, entry.IsectStart, entry.Size);
 			}
-		return ReadChain(_fp, _sectorSize, _sectorSize, _fat, entry.IsectStart, entry.Size);
+		return ReadChain(_file, _sectorSize, _sectorSize, _fat, entry.IsectStart, entry.Size);
 		}
 	}
 

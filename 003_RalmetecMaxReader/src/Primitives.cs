@@ -41,53 +41,53 @@ internal static class Primitives
 		double[] p = new double[count];
 		// Chunks longer than 11 bytes carry the value at their end; shorter ones keep it in a
 		// child chunk with id 256.
-		if(Py.Len(At<Chunk>(values, 1)) > 11)
+		if(Py.Len(At(values, 1)) > 11)
 			{
-			for(int i = 0; i < count; i++) p[i] = LastFloat(At<Chunk>(values, 1 + i));
+			for(int i = 0; i < count; i++) p[i] = LastFloat(At(values, 1 + i));
 			return p;
 			}
 		try
 			{
 			// If any sub-chunk read fails, all values are read again from offset 15 of each chunk.
-			for(int i = 0; i < count; i++) p[i] = SubFloat(At<Chunk>(values, 2 + i));
+			for(int i = 0; i < count; i++) p[i] = SubFloat(At(values, 2 + i));
 			}
 		catch(Exception)
 			{
-			for(int i = 0; i < count; i++) p[i] = BoxData(At<Chunk>(values, 1 + i));
+			for(int i = 0; i < count; i++) p[i] = BoxData(At(values, 1 + i));
 			}
 		return p;
 		}
 
 	// --- scene object builders ---
 
-	private static BObj NewPrimitive(string blenderName, Chunk node, MeshData mesh, Chunk? mat)
+	private static SceneObject NewPrimitive(string blenderName, Chunk node, MeshData mesh, Chunk? mat)
 		{
-		BObj obj = BScene.Add(blenderName, mesh);
+		SceneObject obj = ImportedScene.Add(blenderName, mesh);
 		Chunk? nameChunk = node.GetFirst(2402);
-		if(nameChunk != null) BScene.Rename(obj, MaxScene.NameOf(nameChunk));
+		if(nameChunk != null) ImportedScene.Rename(obj, MaxScene.NameOf(nameChunk));
 		Materials.AdjustMaterial(obj, mat);
 		return obj;
 		}
 
-	private static BObj NewEmpty(Chunk node, string display)
+	private static SceneObject NewEmpty(Chunk node, string display)
 		{
-		BObj obj = BScene.Add(MaxScene.NameOf(node.GetFirst(2402) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'data'")), null);
+		SceneObject obj = ImportedScene.Add(MaxScene.NameOf(node.GetFirst(2402) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'data'")), null);
 		obj.EmptyDisplay = display;
 		return obj;
 		}
 
 	// Shared tail: apply the node matrix as a world transform.
-	private static List<BObj> Finish(BObj obj, Chunk? mtx)
+	private static List<SceneObject> Finish(SceneObject obj, Chunk? mtx)
 		{
 		// The node matrix is applied on the left of the object's existing world transform.
-		BScene.SetWorld(obj, Importer.CreateMatrix(mtx) * obj.World);
+		ImportedScene.SetWorld(obj, Importer.CreateMatrix(mtx) * obj.World);
 		return [obj];
 		}
 
-	public static List<BObj> CreateBox(Chunk node, Chunk box, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreateBox(Chunk node, Chunk box, Chunk? mat, Chunk? mtx)
 		{
 		List<Chunk> refs = MaxScene.GetReferences(box);
-		BObj obj;
+		SceneObject obj;
 		if(refs.Count > 0)
 			{
 			double[] p = ReadParams((refs[0] ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 3);
@@ -101,25 +101,25 @@ internal static class Primitives
 		return Finish(obj, mtx);
 		}
 
-	public static List<BObj> CreatePlane(Chunk node, Chunk plane, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreatePlane(Chunk node, Chunk plane, Chunk? mat, Chunk? mtx)
 		{
-		double[] p = ReadParams((At<Chunk>(MaxScene.GetReferences(plane), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 2);
+		double[] p = ReadParams((At(MaxScene.GetReferences(plane), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 2);
 		double length = p[0], width = p[1];
 		return Finish(NewPrimitive("Plane", node, Plane(width, length), mat), mtx);
 		}
 
-	public static List<BObj> CreateSphere(Chunk node, Chunk sphere, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreateSphere(Chunk node, Chunk sphere, Chunk? mat, Chunk? mtx)
 		{
-		Chunk[] c = (At<Chunk>(MaxScene.GetReferences(sphere), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children;
+		Chunk[] c = (At(MaxScene.GetReferences(sphere), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children;
 		double radius;
-		if(Py.Len(At<Chunk>(c, 1)) > 11)
+		if(Py.Len(At(c, 1)) > 11)
 			{
 			radius = LastFloat(c[1]);
 			}
 		else
 			{
 			// The radius chunk is looked for under the third child first, then the fourth.
-			Chunk? ch = At<Chunk>(c, 2).GetFirst(256) ?? At<Chunk>(c, 3).GetFirst(256);
+			Chunk? ch = At(c, 2).GetFirst(256) ?? At(c, 3).GetFirst(256);
 			try
 				{
 				radius = Py.Float(Py.Bytes(ch ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'data'")), 0);
@@ -133,16 +133,16 @@ internal static class Primitives
 		return Finish(NewPrimitive("Sphere", node, UvSphere(Math.Max(radius, 0), 32, 16), mat), mtx);
 		}
 
-	public static List<BObj> CreateTorus(Chunk node, Chunk torus, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreateTorus(Chunk node, Chunk torus, Chunk? mat, Chunk? mtx)
 		{
-		double[] p = ReadParams((At<Chunk>(MaxScene.GetReferences(torus), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 2);
+		double[] p = ReadParams((At(MaxScene.GetReferences(torus), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 2);
 		return Finish(NewPrimitive("Torus", node, Torus(p[0], p[1], 48, 12), mat), mtx);
 		}
 
-	public static List<BObj> CreateCylinder(Chunk node, Chunk cylinder, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreateCylinder(Chunk node, Chunk cylinder, Chunk? mat, Chunk? mtx)
 		{
 		List<Chunk> refs = MaxScene.GetReferences(cylinder);
-		BObj obj;
+		SceneObject obj;
 		if(refs.Count > 0)
 			{
 			double[] p = ReadParams((refs[0] ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 2);
@@ -154,9 +154,9 @@ internal static class Primitives
 		return Finish(obj, mtx);
 		}
 
-	public static List<BObj> CreateCone(Chunk node, Chunk cone, Chunk? mat, Chunk? mtx)
+	public static List<SceneObject> CreateCone(Chunk node, Chunk cone, Chunk? mat, Chunk? mtx)
 		{
-		double[] p = ReadParams((At<Chunk>(MaxScene.GetReferences(cone), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 3);
+		double[] p = ReadParams((At(MaxScene.GetReferences(cone), 0) ?? throw new PyError("AttributeError: 'NoneType' object has no attribute 'children'")).Children, 3);
 		double height = Math.Abs(p[2]);
 		// Radii are clamped to zero, and Cone builds a point instead of a ring for a zero radius.
 		return Finish(NewPrimitive("Cone", node, Cone(Math.Max(p[0], 0), Math.Max(p[1], 0), height, 32), mat), mtx);

@@ -29,22 +29,22 @@ internal sealed class MeshData
 }
 
 /// <summary>A scene object: a mesh, or an empty that only places its children.</summary>
-internal sealed class BObj
+internal sealed class SceneObject
 {
     public string Name = "";
     public MeshData? Mesh;
     /// <summary>The object's offset from its node, applied to its points before the node's matrix.</summary>
     public Mat4? Pivot;
     public MultiMaterial? Multi;
-    public readonly List<BMaterial> Slots = [];
+    public readonly List<SceneMaterial> Slots = [];
     /// <summary>How an empty is drawn (CUBE, PLAIN_AXES); null for a mesh.</summary>
     public string? EmptyDisplay;
     /// <summary>The node's matrix, relative to its parent.</summary>
     public Mat4 World = Mat4.Identity();
-    public BObj? Parent;
+    public SceneObject? Parent;
 }
 
-internal sealed class BMaterial
+internal sealed class SceneMaterial
 {
     public string Name = "";
     /// <summary>Diffuse red, green and blue, 0 to 1; null leaves the neutral grey.</summary>
@@ -56,11 +56,11 @@ internal sealed class BMaterial
 }
 
 /// <summary>The objects made from one scene, named uniquely as the importer names them.</summary>
-internal static class BScene
+internal static class ImportedScene
 {
-    public static readonly List<BObj> Objects = [];
+    public static readonly List<SceneObject> Objects = [];
     private static readonly HashSet<string> Names = new(StringComparer.Ordinal);
-    private static readonly Dictionary<string, BMaterial> Neutral = new(StringComparer.Ordinal);
+    private static readonly Dictionary<string, SceneMaterial> Neutral = new(StringComparer.Ordinal);
 
     public static void Clear()
     {
@@ -69,14 +69,14 @@ internal static class BScene
         Neutral.Clear();
     }
 
-    public static BObj Add(string name, MeshData? mesh)
+    public static SceneObject Add(string name, MeshData? mesh)
     {
-        var obj = new BObj { Mesh = mesh, Name = Unique(name) };
+        var obj = new SceneObject { Mesh = mesh, Name = Unique(name) };
         Objects.Add(obj);
         return obj;
     }
 
-    public static void Rename(BObj obj, string name)
+    public static void Rename(SceneObject obj, string name)
     {
         if (name == obj.Name) return;
         Names.Remove(obj.Name);
@@ -92,22 +92,22 @@ internal static class BScene
         return candidate;
     }
 
-    public static void SetWorld(BObj obj, Mat4 matrix) => obj.World = matrix;
+    public static void SetWorld(SceneObject obj, Mat4 matrix) => obj.World = matrix;
 
     /// <summary>The object's matrix in the world: its parents' matrices, then its own.</summary>
-    public static Mat4 Evaluated(BObj obj)
+    public static Mat4 Evaluated(SceneObject obj)
     {
         Mat4 world = obj.World;
-        var seen = new HashSet<BObj>(ReferenceEqualityComparer.Instance) { obj };
-        for (BObj? p = obj.Parent; p != null && seen.Add(p); p = p.Parent) world = p.World * world;
+        var seen = new HashSet<SceneObject>(ReferenceEqualityComparer.Instance) { obj };
+        for (SceneObject? p = obj.Parent; p != null && seen.Add(p); p = p.Parent) world = p.World * world;
         return world;
     }
 
     /// <summary>A grey material, one per name, for faces whose material is missing.</summary>
-    public static BMaterial NeutralMaterial(string name)
+    public static SceneMaterial NeutralMaterial(string name)
     {
         if (!Neutral.TryGetValue(name, out var material))
-            Neutral[name] = material = new BMaterial { Name = name, BaseColor = [0.8, 0.8, 0.8] };
+            Neutral[name] = material = new SceneMaterial { Name = name, BaseColor = [0.8, 0.8, 0.8] };
         return material;
     }
 }

@@ -6,7 +6,7 @@ namespace Ralmetec.MaxReader.Tests;
 [Collection("console")]
 public class ReaderRuleTests
 {
-    private static List<BObj> Read(MaxFile max) => Importer.Read(max.Bytes(), new Summary());
+    private static List<SceneObject> Read(MaxFile max) => Importer.Read(max.Bytes(), new Summary());
 
     private static double[] Point(Mat4 m, double x, double y, double z) =>
         [.. Enumerable.Range(0, 3).Select(r => Math.Round(m[r, 0] * x + m[r, 1] * y + m[r, 2] * z + m[r, 3], 6))];
@@ -23,8 +23,8 @@ public class ReaderRuleTests
         max.Node("Wall", ReaderJobTests.EditableMesh(max), prs: prs);
         var obj = Assert.Single(Read(max));
 
-        Assert.Equal([1.0, 2, 3], Point(BScene.Evaluated(obj), 0, 0, 0));
-        Assert.Equal([1.0, 3, 3], Point(BScene.Evaluated(obj), 1, 0, 0));
+        Assert.Equal([1.0, 2, 3], Point(ImportedScene.Evaluated(obj), 0, 0, 0));
+        Assert.Equal([1.0, 3, 3], Point(ImportedScene.Evaluated(obj), 1, 0, 0));
     }
 
     [Fact]
@@ -33,7 +33,7 @@ public class ReaderRuleTests
         var max = new MaxFile();
         max.Node("Wall", ReaderJobTests.EditableMesh(max), prs: max.Prs([0, 0, 0], [0, 0, 0], [-1, 1, 1]));
         var obj = Assert.Single(Read(max));
-        Assert.True(BScene.Evaluated(obj).Det3() < 0);
+        Assert.True(ImportedScene.Evaluated(obj).Det3() < 0);
 
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "m.obj");
         ObjWriter.Write(path, [obj], new Summary());

@@ -59,6 +59,6 @@ internal sealed class Mesh3d
     public IntList Mats = new();
     public IntList PointGroups = null!;
     public readonly List<long> Maps = [];
-    public readonly List<float[]> Cords = [];
+    public readonly List<float[]> Coords = [];
     public readonly List<IndexLists> UvIds = [];
 }
