@@ -288,7 +288,7 @@ public static partial class Converter
                         // Only the first texture of each semantic is read. ??= below also keeps
                         // the first one found if a key repeats.
                         if (prop->MIndex != 0) break;
-                        switch ((TextureType)(int)prop->MSemantic)
+                        switch ((TextureType)prop->MSemantic)
                         {
                             case TextureType.Diffuse: diffuseTexture ??= ReadString(prop); break;
                             case TextureType.BaseColor: baseTexture ??= ReadString(prop); break;

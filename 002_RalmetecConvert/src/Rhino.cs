@@ -506,18 +506,18 @@ static class Rhino
             var c = DisplayColor(a, parent);
             // Black display colour stands for Rhino's default, so it is written as 0.8 grey and
             // named "Default" rather than as black.
-            var white = c.R == 0 && c.G == 0 && c.B == 0;
+            var black = c.R == 0 && c.G == 0 && c.B == 0;
             // A colour that comes from the object's layer is named after the layer path, so
             // objects on one layer share a material.
             var name = layers.TryGetValue(a.LayerIndex, out var layer) && layer.Color.ToArgb() == c.ToArgb()
                 // Rhino's layer paths carry "::" as their separator and it would read as nested material paths downstream.
                 ? layer.FullPath.Replace("::", " ")
-                : white ? "Default" : $"Color {c.R:X2}{c.G:X2}{c.B:X2}";
+                : black ? "Default" : $"Color {c.R:X2}{c.G:X2}{c.B:X2}";
             // The ARGB is part of the key, so two colours that happen to get the same name still
             // get separate materials.
             var key = $"color|{name}|{c.ToArgb()}";
             return slots.TryGetValue(key, out var s) ? s
-                : slots[key] = new Slot(NewMaterial(name, white ? new Vector3(0.8f) : Rgb(c), 1, null), false, 1, null);
+                : slots[key] = new Slot(NewMaterial(name, black ? new Vector3(0.8f) : Rgb(c), 1, null), false, 1, null);
         }
 
         Slot MaterialSlot(Material m)
@@ -529,8 +529,8 @@ static class Rhino
             // before falling back to the legacy fields.
             var color = Rgb(m.DiffuseColor);
             // Legacy transparency 0 is fully opaque, 1 fully clear.
-            var opacity = 1 - (double)m.Transparency;
-            var tex = (Texture?)null;
+            var opacity = 1 - m.Transparency;
+            Texture? tex = null;
             if (IsPhysicallyBased(m))
             {
                 var pbr = m.PhysicallyBased;
@@ -599,10 +599,9 @@ static class Rhino
             {
                 // Untextured slots skip mappings, because the UVs would not be used.
                 if (!slot.Textured || !a.HasMapping) return (null, Transform.Identity);
-                var transform = default(Transform);
-                var mapping = o.GetTextureMapping(slot.Channel, out transform);
+                var mapping = o.GetTextureMapping(slot.Channel, out var transform);
                 return mapping is null || mapping.MappingType is TextureMappingType.None or TextureMappingType.SurfaceParameters
-                    ? ((TextureMapping?)null, Transform.Identity)
+                    ? (null, Transform.Identity)
                     : (mapping, transform);
             }
             catch (Exception) { return (null, Transform.Identity); }
