@@ -239,7 +239,7 @@ internal static class MaxScene
             var g = m.Map[key];
             if (g.Count < 3) throw new PyError("IndexError: list index out of range");
             var id = g[2];
-            if ((id.Item1 is long a && a == (long)index) || (id.Item2 is long b && b == (long)index))
+            if ((id.Item1 is long a && a == index) || (id.Item2 is long b && b == index))
                 return g[0].Item2;
         }
         // No match returns a truthy marker rather than null, so callers can tell "not found" from

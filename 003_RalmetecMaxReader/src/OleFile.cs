@@ -153,7 +153,7 @@ internal sealed class OleFile
 		uint sect = start;
 		for(long i = 0; i < numSectors; i++)
 			{
-			long offset = srcOffset + sectorSize * (long)sect;
+			long offset = srcOffset + sectorSize * sect;
 			if(offset >= 0 && offset < src.Length)
 				{
 				// Each copy is limited by the sector size, the bytes left in the source and the
