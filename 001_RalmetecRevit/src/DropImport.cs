@@ -72,12 +72,12 @@ namespace Ralmetec.Revit
                 // The first pointer-sized word of a COM object is its vtable pointer; the
                 // delegates read from it call the original target's methods directly.
                 var a = new VTable { vtable = Marshal.ReadIntPtr(pointer) };
-                enter = (EnterFn)Slot<EnterFn>(3, ref a);
-                over = (OverFn)Slot<OverFn>(4, ref a);
-                leave = (LeaveFn)Slot<LeaveFn>(5, ref a);
+                enter = Slot<EnterFn>(3, ref a);
+                over = Slot<OverFn>(4, ref a);
+                leave = Slot<LeaveFn>(5, ref a);
                 // Drop has the same signature as DragEnter, so slot 6 is read with the Enter
                 // delegate type.
-                drop = (EnterFn)Slot<EnterFn>(6, ref a);
+                drop = Slot<EnterFn>(6, ref a);
             }
 
             public int DragEnter(IntPtr data, int keys, Point screen, ref int effect)

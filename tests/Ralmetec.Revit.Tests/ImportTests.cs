@@ -117,10 +117,10 @@ public class ImportTests : IDisposable
     [Fact]
     public void CleanLinesMakesAStraightRunOneLineAndARunRoundACircleOneArc()
     {
-        var straight = new List<CleanLines.P> { new(0, 0), new(1, 0), new(2, 0.0001), new(3, 0), new(3, 2) };
-        var arc = Enumerable.Range(0, 9).Select(i => new CleanLines.P(5 + 2 * Math.Cos(Math.PI * i / 8), 2 * Math.Sin(Math.PI * i / 8))).ToList();
+        var straight = new List<CleanLines.Point> { new(0, 0), new(1, 0), new(2, 0.0001), new(3, 0), new(3, 2) };
+        var arc = Enumerable.Range(0, 9).Select(i => new CleanLines.Point(5 + 2 * Math.Cos(Math.PI * i / 8), 2 * Math.Sin(Math.PI * i / 8))).ToList();
 
-        var strokes = CleanLines.Clean(new List<List<CleanLines.P>> { straight, arc });
+        var strokes = CleanLines.Clean(new List<List<CleanLines.Point>> { straight, arc });
 
         Assert.Equal(3, strokes.Count);
         Assert.False(strokes[0].IsArc);

@@ -480,7 +480,7 @@ namespace Ralmetec.Revit.Account
             // Handlers always run on the UI thread. Before Start, they run at once on whatever
             // thread called.
             if (ui is null || ui.CheckAccess()) { Changed(); return; }
-            ui.BeginInvoke((Action)(() => { Changed?.Invoke(); }));
+            ui.BeginInvoke(() => { Changed?.Invoke(); });
         }
 
         /// <summary>The same address rules the account's own forms apply, so one

@@ -40,8 +40,7 @@ namespace Ralmetec.Revit.Graphics
                 var found = false;
                 EnumWindows((h, _) =>
                 {
-                    uint pid;
-                    GetWindowThreadProcessId(h, out pid);
+                    GetWindowThreadProcessId(h, out uint pid);
                     if (pid != process || !IsWindowVisible(h)) return true;
                     // Class names longer than 15 characters are cut, so they can never equal the
                     // six-character name tested.

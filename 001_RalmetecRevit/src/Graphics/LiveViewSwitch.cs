@@ -152,7 +152,7 @@ namespace Ralmetec.Revit.Graphics
         static bool AnyUnset(Document doc)
         {
             return new FilteredElementCollector(doc).OfClass(typeof(View3D)).Cast<View3D>()
-                .Any(delegate(View3D v) { Parameter p; return Unset(v, out p); });
+                .Any(delegate(View3D v) { return Unset(v, out _); });
         }
 
         /// <summary>Every view template that controls the parameter, so each view on it would take the template's
@@ -671,9 +671,8 @@ namespace Ralmetec.Revit.Graphics
                             int unset = 0;
                             foreach (Element e in new FilteredElementCollector(doc).OfClass(typeof(View3D)))
                             {
-                                Parameter p;
                                 // Setting 0 gives an unset view an explicit off.
-                                if (Unset((View3D)e, out p)) { p.Set(0); unset++; }
+                                if (Unset((View3D)e, out Parameter p)) { p.Set(0); unset++; }
                             }
                             Log.Info("live view switch: the setting added (" + unset + " 3D views off)");
                         }

@@ -573,7 +573,7 @@ internal sealed class NavigationHook
 
         // Autorepeat of a key already held goes nowhere.
         if (held.Contains(vk))
-            return (nint)1;
+            return 1;
 
         // A hold whose down Revit saw stays Revit's, so its autorepeat cannot claim it midway.
         var ours = !passed.Contains(vk) && KeysAreOurs(vk, flags);

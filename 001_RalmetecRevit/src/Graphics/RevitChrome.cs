@@ -198,9 +198,8 @@ namespace Ralmetec.Revit.Graphics
                     iniShown = shown;
                     iniStamp = when;
                 }
-                bool b;
                 // A control with no entry counts as shown.
-                return !iniShown.TryGetValue(t.Key, out b) || b;
+                return !iniShown.TryGetValue(t.Key, out bool b) || b;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {

@@ -49,7 +49,7 @@ namespace Ralmetec.Revit.Graphics
                     Start();
                 // The window belongs to the toast thread, so it is only touched through that
                 // thread's dispatcher. If that thread failed to start, the message is dropped.
-                dispatcher?.BeginInvoke((Action)(() =>
+                dispatcher?.BeginInvoke(() =>
                 {
                     try
                     {
@@ -65,7 +65,7 @@ namespace Ralmetec.Revit.Graphics
                         timer.Start();
                     }
                     catch (Exception e) { Log.Error("toast", e); }
-                }));
+                });
             }
             catch (Exception e) { Log.Error("toast", e); }
         }

@@ -73,10 +73,9 @@ namespace Ralmetec.Revit.Graphics
         /// </summary>
         public static bool Matches(IntPtr canvas, Rectangle window)
         {
-            RECT r;
             return canvas != IntPtr.Zero
                 && IsWindowVisible(canvas)
-                && GetWindowRect(canvas, out r)
+                && GetWindowRect(canvas, out RECT r)
                 && r.Left == window.Left
                 && r.Top == window.Top
                 && r.Right == window.Right
@@ -96,8 +95,7 @@ namespace Ralmetec.Revit.Graphics
                 var process = (uint)System.Diagnostics.Process.GetCurrentProcess().Id;
                 EnumWindows((top, _) =>
                 {
-                    uint pid;
-                    GetWindowThreadProcessId(top, out pid);
+                    GetWindowThreadProcessId(top, out uint pid);
                     if (pid == process && top != main && IsWindowVisible(top))
                         found = Search(top, window, view.Name);
                     // Returning false stops the enumeration at the first match.
@@ -118,10 +116,9 @@ namespace Ralmetec.Revit.Graphics
             {
                 var cls = new StringBuilder(64);
                 GetClassName(h, cls, cls.Capacity);
-                RECT r;
                 if (cls.ToString().StartsWith("AfxFrameOrView", StringComparison.Ordinal)
                     && IsWindowVisible(h)
-                    && GetWindowRect(h, out r)
+                    && GetWindowRect(h, out RECT r)
                     && r.Left == window.Left
                     && r.Top == window.Top
                     && r.Right == window.Right

@@ -13,30 +13,30 @@ namespace Ralmetec.Revit.Import
         // Feet: how far a point may stand off the stroke that replaces it.
         private const double Tolerance = 1.0 / 384;
 
-        public readonly struct P
+        public readonly struct Point
         {
-            public P(double x, double y) { X = x; Y = y; }
+            public Point(double x, double y) { X = x; Y = y; }
             public double X { get; }
             public double Y { get; }
-            public double Distance(P o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y));
+            public double Distance(Point o) => Math.Sqrt((X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y));
         }
 
         public sealed class Stroke
         {
             public bool IsArc { get; set; }
             /// <summary>The ends.</summary>
-            public P A { get; set; }
-            public P B { get; set; }
+            public Point A { get; set; }
+            public Point B { get; set; }
             /// <summary>A point on the arc between its ends.</summary>
-            public P M { get; set; }
+            public Point M { get; set; }
         }
 
-        public static List<Stroke> Clean(List<List<P>> polylines)
+        public static List<Stroke> Clean(List<List<Point>> polylines)
         {
             var strokes = new List<Stroke>();
             foreach (var line in polylines)
             {
-                var points = new List<P>();
+                var points = new List<Point>();
                 foreach (var p in line)
                     if (points.Count == 0 || points[points.Count - 1].Distance(p) > Tolerance) points.Add(p);
                 for (int i = 0; i + 1 < points.Count;)
@@ -57,9 +57,9 @@ namespace Ralmetec.Revit.Import
             return strokes;
         }
 
-        private static bool Straight(List<P> points, int from, int to)
+        private static bool Straight(List<Point> points, int from, int to)
         {
-            P a = points[from], b = points[to];
+            Point a = points[from], b = points[to];
             double length = a.Distance(b);
             if (length < Tolerance) return false;
             for (int k = from + 1; k < to; k++)
@@ -72,7 +72,7 @@ namespace Ralmetec.Revit.Import
 
         /// <summary>The last point of the longest run from <paramref name="from"/>, four points or
         /// more, that lies on one circle turning one way, short of a full turn; 0 when there is none.</summary>
-        private static int ArcEnd(List<P> points, int from)
+        private static int ArcEnd(List<Point> points, int from)
         {
             int best = 0;
             for (int to = from + 3; to < points.Count; to++)
@@ -83,13 +83,13 @@ namespace Ralmetec.Revit.Import
             return best;
         }
 
-        private static bool OnCircle(List<P> points, int from, int to)
+        private static bool OnCircle(List<Point> points, int from, int to)
         {
-            P a = points[from], m = points[(from + to) / 2], b = points[to];
+            Point a = points[from], m = points[(from + to) / 2], b = points[to];
             double d = 2 * (a.X * (m.Y - b.Y) + m.X * (b.Y - a.Y) + b.X * (a.Y - m.Y));
             if (Math.Abs(d) < 1e-12) return false;
             double a2 = a.X * a.X + a.Y * a.Y, m2 = m.X * m.X + m.Y * m.Y, b2 = b.X * b.X + b.Y * b.Y;
-            var centre = new P((a2 * (m.Y - b.Y) + m2 * (b.Y - a.Y) + b2 * (a.Y - m.Y)) / d,
+            var centre = new Point((a2 * (m.Y - b.Y) + m2 * (b.Y - a.Y) + b2 * (a.Y - m.Y)) / d,
                                (a2 * (b.X - m.X) + m2 * (a.X - b.X) + b2 * (m.X - a.X)) / d);
             double radius = centre.Distance(a);
             double sweep = 0;
@@ -108,7 +108,7 @@ namespace Ralmetec.Revit.Import
             return sweep < 1.5 * Math.PI;
         }
 
-        private static double Angle(P p, P q, P c)
+        private static double Angle(Point p, Point q, Point c)
         {
             double angle = Math.Atan2(q.Y - c.Y, q.X - c.X) - Math.Atan2(p.Y - c.Y, p.X - c.X);
             while (angle > Math.PI) angle -= 2 * Math.PI;

@@ -78,7 +78,7 @@ namespace Ralmetec.Revit.Import
             // 7.5 ft over a new 6 ft file gives 1.25. Otherwise the scale is 1 and no height is
             // passed, so the built height is recorded.
             double scale = adjusted ? info.Height / o : 1;
-            Rebuild(app, doc, model, families, fresh, scale, adjusted ? info.Height : (double?)null,
+            Rebuild(app, doc, model, families, fresh, scale, adjusted ? info.Height : null,
                 info, report, fresh: true, progress);
             Log.Info(string.Format("{0} updated from '{1}': {2} famil{3}", model, fresh.Input,
                 families.Count, families.Count == 1 ? "y" : "ies") +
@@ -129,7 +129,7 @@ namespace Ralmetec.Revit.Import
             var built = ModelFamilyBuilder.Build(app, ready, native, model,
                 ModelImporter.EntourageTemplate(app), path,
                 ModelImporter.TextureDir(model, source.Library ?? original.Input), null,
-                progress == null ? null : (Action)progress.StopHere);
+                progress == null ? null : progress.StopHere);
             progress?.StopHere();
             foreach (string note in built.Notes)
                 Log.Info(string.Format("  {0} at {1:0.####}x: {2}", model, scale, note));
@@ -179,7 +179,7 @@ namespace Ralmetec.Revit.Import
                     }
                     // The family must be loaded before the file is closed; the reloaded family
                     // replaces the one in the project.
-                    loaded = (Family)output.LoadFamily(doc, new SlotSync.OverwriteFamily(true));
+                    loaded = output.LoadFamily(doc, new SlotSync.OverwriteFamily(true));
                 }
                 finally { output.Close(false); }
                 if (loaded == null)

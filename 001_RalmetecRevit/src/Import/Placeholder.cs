@@ -111,10 +111,10 @@ static class Placeholder
         // (X) uses Y,Z. Points are reduced to (u,v) coordinates and lifted back through At.
         var u = normal.IsAlmostEqualTo(XYZ.BasisX) ? XYZ.BasisY : XYZ.BasisX;
         var v = normal.IsAlmostEqualTo(XYZ.BasisZ) ? XYZ.BasisY : XYZ.BasisZ;
-        XYZ At(CleanLines.P p) => u * p.X + v * p.Y;
+        XYZ At(CleanLines.Point p) => u * p.X + v * p.Y;
         var sketch = SketchPlane.Create(fam, Plane.CreateByNormalAndOrigin(normal, XYZ.Zero));
         // project into the view plane and clean the strokes
-        var ex = lines.Select(l => l.Select(p => new CleanLines.P(p.DotProduct(u), p.DotProduct(v))).ToList()).ToList();
+        var ex = lines.Select(l => l.Select(p => new CleanLines.Point(p.DotProduct(u), p.DotProduct(v))).ToList()).ToList();
         var strokes = CleanLines.Clean(ex);
         // The mask goes on the same sketch plane as the strokes, so both share one plane per view.
         var mask = Mask(fam, sketch, native, toOrigin, normal);
@@ -126,7 +126,7 @@ static class Placeholder
             try
             {
                 curve = s.IsArc
-                    ? (Curve)Arc.Create(At(s.A), At(s.B), At(s.M))
+                    ? Arc.Create(At(s.A), At(s.B), At(s.M))
                     : Line.CreateBound(At(s.A), At(s.B));
             }
             catch (Autodesk.Revit.Exceptions.ArgumentException) { continue; }    // degenerate: too short, or three collinear points
@@ -352,7 +352,7 @@ static class Placeholder
                 case "arc": curves.Add(Arc.Create(p[0], p[2], p[1])); break;  // points are start, middle, end
                 case "spline":
                     // two points make a line
-                    curves.Add(p.Count == 2 ? (Curve)Line.CreateBound(p[0], p[1]) : HermiteSpline.Create(p, false));
+                    curves.Add(p.Count == 2 ? Line.CreateBound(p[0], p[1]) : HermiteSpline.Create(p, false));
                     break;
                 default:
                     // Curve kinds other than line, arc and spline are taken as closed splines.

@@ -58,7 +58,7 @@ namespace Ralmetec.Revit.Materials
                     // Light gray when no color is given. The color needs at least three entries,
                     // and alpha is always 1.
                     var c = color ?? new[] { 0.8f, 0.8f, 0.8f };
-                    albedo.SetValueAsDoubles(new[] { (double)c[0], c[1], c[2], 1.0 });
+                    albedo.SetValueAsDoubles(new[] { c[0], c[1], c[2], 1.0 });
                 }
 
                 // Roughness is left alone when the schema lacks it or a map drives it.
